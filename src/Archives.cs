@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace FastShare;
+
+/// <summary>
+/// Packing and unpacking <c>.rar</c> archives with an installed WinRAR.
+/// </summary>
+public static class Archives
+{
+	/// <summary>Whether this PC can pack archives.</summary>
+	public static bool CanCompress => RarPath is not null;
+	/// <summary>Whether it can unpack one that's already here.</summary>
+	public static bool CanExtract => UnrarPath is not null;
+
+	static String? FindRar() => Find("Rar.exe", "WinRAR.exe");
+
+	static String? FindUnrar() => Find("UnRAR.exe", "WinRAR.exe");
+
+	/// <summary>
+	/// Returns the first name found in the first folder that has one, so folder order outranks name
+	/// order. WinRAR.exe in a registry folder wins over Rar.exe under Program Files.
+	/// </summary>
+	static String? Find(params string[] names)
+	{
+		var locations = new List<String>();
+
+		// WinRAR records where it was installed; that's where UnRAR.exe sits when it came with it.
+		foreach (var root in new[] { @"SOFTWARE\WinRAR", @"SOFTWARE\WOW6432Node\WinRAR" })
+		{
+			try
+			{
+				// CurrentUser is read only when the key is missing under LocalMachine.
+				using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(root)
+							 ?? Microsoft.Win32.Registry.CurrentUser.OpenSubKey(root);
+				if (key?.GetValue("exe64") is string a && a.Length > 0) locations.Add(Path.GetDirectoryName(a) ?? "");
+				if (key?.GetValue("exe32") is string b && b.Length > 0) locations.Add(Path.GetDirectoryName(b) ?? "");
+			}
+			catch { }
+		}
+
+		locations.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WinRAR"));
+		locations.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "WinRAR"));
+
+		// An exe value without a directory part adds "" here and is filtered out.
+		foreach (var dir in locations.Where(f => !String.IsNullOrWhiteSpace(f)).Distinct())
+			foreach (var name in names)
+			{
+				var full = Path.Combine(dir, name);
+				if (File.Exists(full)) return full;
+			}
+
+		return null;
+	}
+
+	public static Boolean IsArchive(String name) =>
+		Path.GetExtension(name).Equals(".rar", StringComparison.OrdinalIgnoreCase);
+
+	/// <summary>
+	/// Packs files and folders into a <c>.rar</c>.
+	/// </summary>
+	/// <remarks>
+	/// The paths are given relative to <paramref name="workingDirectory"/>.
+	/// </remarks>
+	public static Task<string?> CompressAsync(string archivePath, IReadOnlyList<string> items,
+		string workingDirectory, IProgress<string>? progress, CancellationToken ct)
+	{
+		// Success is null. Any other result is the message to show the user.
+		if (RarPath is null) return Task.FromResult<string?>("WinRAR is not installed.");
+
+		// "--" ends the switches, so an archive or item name starting with '-' isn't read as one.
+		// -y answers prompts up front, since no window is shown to answer them in.
+		var args = new List<string> { "a", "-ep1", "-r", "-y", "--", archivePath };
+		args.AddRange(items);
+
+		progress?.Report($"Compressing {items.Count} item(s) into {Path.GetFileName(archivePath)}…");
+		return RunAsync(RarPath, args, workingDirectory, ct);
+	}
+
+	public static Task<string?> ExtractAsync(string archivePath, string destination,
+		IProgress<string>? progress, CancellationToken ct)
+	{
+		if (UnrarPath is null) return Task.FromResult<string?>("WinRAR is not installed.");
+
+		// The trailing separator matters: "x FILE DIR" extracts into DIR itself, and what's wanted
+		// is DIR\FILE. Without it everything lands one directory too high.
+		var target = destination.EndsWith(Path.DirectorySeparatorChar)
+			? destination : destination + Path.DirectorySeparatorChar;
+
+		progress?.Report("Extracting " + Path.GetFileName(archivePath) + "…");
+		// The working directory is the archive's own folder, or the destination when the archive
+		// path has no folder.
+		return RunAsync(UnrarPath, ["x", "-o+", "-y", "--", archivePath, target],
+			Path.GetDirectoryName(archivePath) ?? destination, ct);
+	}
+
+	static async Task<String?> RunAsync(String exe, IReadOnlyList<String> arguments, String workingDirectory, CancellationToken ct)
+	{
+		var psi = new ProcessStartInfo(exe)
+		{
+			WorkingDirectory = workingDirectory,
+			UseShellExecute = false,
+			CreateNoWindow = true,
+			RedirectStandardError = true,
+			RedirectStandardOutput = true
+		};
+		// ArgumentList quotes each argument separately, so paths with spaces need no quoting here.
+		foreach (var a in arguments) psi.ArgumentList.Add(a);
+
+		try
+		{
+			using var process = Process.Start(psi);
+			if (process is null) return "Could not start WinRAR.";
+
+			// Both streams drained — WinRAR is chatty enough that leaving stdout unread can stall it.
+			var stderrRead = process.StandardError.ReadToEndAsync(ct);
+			var stdoutRead = process.StandardOutput.ReadToEndAsync(ct);
+			var stderr = await stderrRead;
+			await stdoutRead;
+			await process.WaitForExitAsync(ct);
+
+			if (process.ExitCode == 0) return null;
+
+			Diagnostics.Log("archive", $"{Path.GetFileName(exe)} exit {process.ExitCode}: {stderr.Trim()}");
+			return Describe(process.ExitCode, stderr);
+		}
+		catch (OperationCanceledException) { return "Cancelled."; }
+		catch (Exception ex)
+		{
+			Diagnostics.Log("archive", "could not run WinRAR", ex);
+			return ex.Message;
+		}
+	}
+
+	/// <summary>
+	/// WinRAR's own message where it has one, else its code — which is what a user is told when
+	/// the tool has gone quiet, so they're shown something better than "exit 5".
+	/// </summary>
+	static String? Describe(Int32 code, String stderr)
+	{
+		// Text WinRAR wrote to stderr takes precedence over the exit code. Code 0 never reaches
+		// here.
+		var said = stderr.Trim();
+		if (said.Length > 0) return said;
+
+		return code switch
+		{
+			1 => "Finished with warnings — some files may not have been included.",
+			2 => "WinRAR reported a fatal error.",
+			3 => "The archive is corrupt (checksum failed).",
+			5 => "Could not write the archive — check the folder is writable.",
+			8 => "Not enough memory.",
+			10 => "No files matched.",
+			11 => "The archive needs a password.",
+			_ => $"WinRAR failed (exit code {code})."
+		};
+	}
+
+	/// <summary>
+	/// Searched once, at first use of the class. A WinRAR installed later isn't seen until the app
+	/// restarts.
+	/// </summary>
+	public static String? RarPath { get; } = FindRar();
+
+	public static String? UnrarPath { get; } = FindUnrar();
+}

@@ -1,0 +1,11 @@
+namespace FastShare;
+
+/// <summary>
+/// A host's answer to a session request: its state, the grant once there
+/// is one, the id of the request it answers, and an optional reason.
+/// </summary>
+public sealed record SessionResponse(
+    [property: System.Text.Json.Serialization.JsonPropertyName("s")] string State,
+    [property: System.Text.Json.Serialization.JsonPropertyName("g")] SessionGrant? Grant,
+    [property: System.Text.Json.Serialization.JsonPropertyName("r")] string? RequestId,
+    [property: System.Text.Json.Serialization.JsonPropertyName("d")] string? Reason = null);

@@ -80,7 +80,7 @@ public partial class ApprovalDialog
 					+ "The switches have been reset to download-only. If you weren't expecting this, Kick.";
 				IdentityBox.Visibility = Visibility.Visible;
 				break;
-			case IdentityCheck.Verified:
+			case IdentityCheck.Trusted:
 				IdentityText.Text = "✓  Verified — the same PC you let in before.";
 				IdentityText.Foreground = (Brush)FindResource("Good");
 				IdentityBox.Visibility = Visibility.Visible;

@@ -140,22 +140,33 @@ public sealed class ApiClient : IFileSource, IDisposable
 
     public async Task<SessionGrant> ConnectAsync(string peerId, string username, string machineName, CancellationToken ct, System.Security.Cryptography.ECDsa? identity = null, string? codeSecret = null)
     {
-        var request = new SessionRequest(peerId, username, machineName) { CodeDerivedSecret = codeSecret };
+        var request = new SessionRequest(peerId, username, machineName, Code: codeSecret);
         if (identity is not null)
         {
-            // A fresh nonce per request; the signature covers the public key, peerId and nonce
-            // together.
-            request.Nonce = SessionIdentity.NewNonce();
-            request.IdentityKey = SessionIdentity.ExportPublicKey(identity);
-            request.IdentitySignature = Convert.ToBase64String(identity.SignData(
-                SessionIdentity.SignedBytes(request.IdentityKey, peerId, request.Nonce)));
+            // The host's own challenge, signed with the peerId and the host's certificate
+            // fingerprint, which this first request has shown when none was pinned.
+            using var challenge = JsonDocument.Parse(await _http.GetStringAsync($"{_base}/api/session/challenge", ct));
+            string nonce = challenge.RootElement.GetProperty("nonce").GetString() ?? "";
+            string fingerprint = string.IsNullOrEmpty(Info.Fingerprint) ? ObservedFingerprint ?? "" : Info.Fingerprint;
+            request = request with { PublicKey = PeerIdentity.PublicKeyOf(identity), Nonce = nonce,
+                                     Signature = PeerIdentity.Sign(identity, peerId, nonce, fingerprint) };
         }
-        using var response = await _http.PostAsJsonAsync($"{_base}/api/session", request, ct);
+        using var response = await _http.PostAsJsonAsync($"{_base}/api/session/request", request, ct);
         response.EnsureSuccessStatusCode();
         var returned = await response.Content.ReadFromJsonAsync<SessionResponse>(cancellationToken: ct);
+        // While the host's user decides, the request is polled every second; the host drops an
+        // ask that is not polled for 15 s.
+        while (returned is { State: "pending", RequestId: { Length: > 0 } id })
+        {
+            await Task.Delay(1000, ct);
+            returned = await _http.GetFromJsonAsync<SessionResponse>($"{_base}/api/session/status?id=" + Uri.EscapeDataString(id), ct);
+        }
         // The throw happens before assignment, so a refused request leaves any earlier Grant in
         // place. A non-2xx status throws HttpRequestException above instead.
-        Grant = returned?.ToGrant() ?? throw new InvalidOperationException("The other PC did not accept the request.");
+        Grant = returned?.ToGrant() ?? throw new InvalidOperationException("The other PC did not accept the request"
+            + (returned?.Reason is { } why ? $" ({why})." : "."));
+        // Every guarded route wants the grant's token.
+        _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Grant.Token);
         return Grant;
     }
 
@@ -175,17 +186,17 @@ public sealed class ApiClient : IFileSource, IDisposable
         var shares = doc.RootElement.TryGetProperty("shares", out var s)
             ? s.EnumerateArray().Select(e => e.GetString() ?? "").ToArray()
             : Array.Empty<string>();
-        var machine = doc.RootElement.TryGetProperty("machine", out var m) ? m.GetString() : null;
-        var os = doc.RootElement.TryGetProperty("os", out var o) && o.ValueKind == JsonValueKind.String ? o.GetString() : null;
-        var perms = doc.RootElement.TryGetProperty("permissions", out var pe) && pe.ValueKind == JsonValueKind.Object
+        var machine = doc.RootElement.TryGetProperty("name", out var m) ? m.GetString() : null;
+        var os = doc.RootElement.TryGetProperty("device", out var o) && o.ValueKind == JsonValueKind.String ? o.GetString() : null;
+        var perms = doc.RootElement.TryGetProperty("access", out var pe) && pe.ValueKind == JsonValueKind.Object
             ? System.Text.Json.JsonSerializer.Deserialize<Permissions>(pe) : null;
         var peerId = doc.RootElement.TryGetProperty("peerId", out var pid) && pid.ValueKind == JsonValueKind.String ? pid.GetString() : null;
-        var wants = doc.RootElement.TryGetProperty("wantsShareBack", out var w) && w.ValueKind == JsonValueKind.True;
-        var wantsSpeed = doc.RootElement.TryGetProperty("wantsSpeedTest", out var wsp) && wsp.ValueKind == JsonValueKind.True;
-        var cancelXfer = doc.RootElement.TryGetProperty("cancelTransfers", out var cx) && cx.ValueKind == JsonValueKind.True;
+        var wants = doc.RootElement.TryGetProperty("shareBack", out var w) && w.ValueKind == JsonValueKind.True;
+        var wantsSpeed = doc.RootElement.TryGetProperty("speedTest", out var wsp) && wsp.ValueKind == JsonValueKind.True;
+        var cancelXfer = doc.RootElement.TryGetProperty("cancel", out var cx) && cx.ValueKind == JsonValueKind.True;
         // Capability tokens compare ordinally and case-sensitively: "Resume" does not satisfy a
         // check for "resume".
-        var caps = doc.RootElement.TryGetProperty("caps", out var c) && c.ValueKind == JsonValueKind.Array
+        var caps = doc.RootElement.TryGetProperty("capabilities", out var c) && c.ValueKind == JsonValueKind.Array
             ? c.EnumerateArray().Select(e => e.GetString() ?? "").ToHashSet(StringComparer.Ordinal)
             : new HashSet<string>(StringComparer.Ordinal);
         // Every successful ping replaces the set, so capabilities follow the host if it changes.
@@ -514,9 +525,9 @@ public sealed class ApiClient : IFileSource, IDisposable
         try
         {
             using var doc = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
-            // A 207 whose body has no "errors" property returns an empty list, the same answer as
+            // A 207 whose body has no "failures" property returns an empty list, the same answer as
             // full success.
-            return doc.RootElement.TryGetProperty("errors", out var a)
+            return doc.RootElement.TryGetProperty("failures", out var a)
                 ? a.EnumerateArray().Select(e => e.GetString() ?? "").ToList()
                 : new List<string>();
         }
@@ -541,7 +552,7 @@ public sealed class ApiClient : IFileSource, IDisposable
     }
 
     /// <summary>Turns the host's answer into a short reason, or null on success. A 207 lists
-    /// the failed items under "errors".</summary>
+    /// the failed items under "failures".</summary>
     private static async Task<string?> OutcomeAsync(HttpResponseMessage response, string verb, CancellationToken ct)
     {
         // Checked before IsSuccessStatusCode because 207 is a 2xx code and would otherwise read as
@@ -551,7 +562,7 @@ public sealed class ApiClient : IFileSource, IDisposable
             try
             {
                 using var doc = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
-                if (doc.RootElement.TryGetProperty("errors", out var arr))
+                if (doc.RootElement.TryGetProperty("failures", out var arr))
                 {
                     var all = arr.EnumerateArray().Select(e => e.GetString() ?? "").ToList();
                     if (all.Count == 1) return all[0];
@@ -561,7 +572,7 @@ public sealed class ApiClient : IFileSource, IDisposable
                 }
             }
             catch { }
-            // Reached for an unreadable body, a missing "errors" property or an empty list; the
+            // Reached for an unreadable body, a missing "failures" property or an empty list; the
             // verb is suffixed directly, so "delete" gives "deleted".
             return "Some items could not be " + verb + "d.";
         }
@@ -586,19 +597,19 @@ public sealed class ApiClient : IFileSource, IDisposable
         catch { return false; }
     }
 
-    public async Task<string?> CreateAsync(string path, bool isDirectory, CancellationToken ct)
+    public async Task<string?> CreateAsync(string path, bool isDirectory, CancellationToken ct = default)
     {
         using var response = await _http.PostAsJsonAsync(_base + "/api/create", new CreateRequest(path, isDirectory), ct);
         return await OutcomeAsync(response, "create", ct);
     }
 
-    public async Task<string?> RenameAsync(string path, string name, CancellationToken ct)
+    public async Task<string?> RenameAsync(string path, string name, CancellationToken ct = default)
     {
         using var response = await _http.PostAsJsonAsync(_base + "/api/rename", new RenameRequest(path, name), ct);
         return await OutcomeAsync(response, "rename", ct);
     }
 
-    public async Task<string?> TransplantAsync(List<string> paths, string destination, bool move, CancellationToken ct)
+    public async Task<string?> TransplantAsync(List<string> paths, string destination, bool move, CancellationToken ct = default)
     {
         using var response = await _http.PostAsJsonAsync(_base + "/api/transplant", new TransplantRequest(paths, destination, move), ct);
         return await OutcomeAsync(response, move ? "move" : "copy", ct);

@@ -99,6 +99,42 @@ public static class Archives
 			Path.GetDirectoryName(archivePath) ?? destination, ct);
 	}
 
+	/// <summary>
+	/// Unpacks several archives, one UnRAR run each, into the folder <paramref name="destinationFor"/>
+	/// names for it. Files that were not there before are reported to <paramref name="created"/>, and
+	/// each archive done to <paramref name="note"/>. Stops at the first failure and returns its
+	/// message; null when every archive was unpacked.
+	/// </summary>
+	public static async Task<string?> ExtractManyAsync(IReadOnlyList<string> archives, Func<FileInfo, string> destinationFor,
+		bool overwrite, IProgress<string>? progress, IProgress<RecentFile>? created, Action<string>? note, CancellationToken ct)
+	{
+		if (UnrarPath is null) return "WinRAR is not installed.";
+
+		foreach (var archive in archives)
+		{
+			var info = new FileInfo(archive);
+			var destination = destinationFor(info);
+			// Taken before the run, so files that were already there are not reported as new.
+			var before = Directory.Exists(destination)
+				? Directory.GetFiles(destination, "*", SearchOption.AllDirectories).ToHashSet(StringComparer.OrdinalIgnoreCase)
+				: new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			// The same trailing separator as ExtractAsync, for the same reason.
+			var target = destination.EndsWith(Path.DirectorySeparatorChar)
+				? destination : destination + Path.DirectorySeparatorChar;
+
+			progress?.Report("Extracting " + info.Name + "…");
+			var error = await RunAsync(UnrarPath, ["x", overwrite ? "-o+" : "-o-", "-y", "--", archive, target],
+				info.DirectoryName ?? destination, ct);
+			if (error != null) return info.Name + ": " + error;
+
+			if (Directory.Exists(destination))
+				foreach (var file in Directory.EnumerateFiles(destination, "*", SearchOption.AllDirectories))
+					if (!before.Contains(file)) created?.Report(new RecentFile(file, WatcherChangeTypes.Created));
+			note?.Invoke("Extracted " + info.Name + " to " + Path.GetFileName(destination));
+		}
+		return null;
+	}
+
 	static async Task<String?> RunAsync(String exe, IReadOnlyList<String> arguments, String workingDirectory, CancellationToken ct)
 	{
 		var psi = new ProcessStartInfo(exe)

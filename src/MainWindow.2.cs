@@ -10,7 +10,7 @@ namespace FastShare
 {
     public partial class MainWindow : Window
     {
-        private async Task UploadBatchAsync(ApiClient api, string target, List<UploadItem> sending, long sendBytes, int sendFiles, string srcDrive, string peerName, Func<long, long, string, Task<bool>> onNoSpace, TransferPreparation prep, Uploader uploader, CancellationToken ct)
+        private async Task UploadBatchAsync(ApiClient api, string target, List<UploadItem> sending, long sendBytes, int sendFiles, string srcDrive, string peerName, Func<long, long, string, Task<bool>> onNoSpace, Preparing prep, Uploader uploader, CancellationToken ct)
         {
             var (destDrive, free) = await api.DriveInfoForAsync(target, ct);
             // Requires 64 MiB of headroom beyond the batch size, e.g. 1,000 MiB to send needs at

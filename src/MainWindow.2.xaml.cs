@@ -16,7 +16,7 @@ using Microsoft.Win32;
 
 namespace FastShare;
 
-public partial class MainWindow : global::System.Windows.Window, global::System.Windows.Markup.IComponentConnector, global::System.Windows.Markup.IStyleConnector
+public partial class MainWindow : global::System.Windows.Window
 {
     private void SyncPeerFlows()
     {

@@ -182,6 +182,9 @@ public partial class MainWindow : Window
         _refreshTimer?.Stop();
         _statusTimer?.Stop();
         _pingTimer?.Stop();
+        _lanTimer?.Stop();
+        _updateTimer?.Stop();
+        _devTimer?.Stop();
         StopLanResponder();
         CancelAll();
         foreach (var connection in _connections.ToList())

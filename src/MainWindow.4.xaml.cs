@@ -414,7 +414,7 @@ public partial class MainWindow : Window
         FolderRuleList.PreviewMouseLeftButtonDown += OnFolderRuleListClick;
         FolderRuleList.PreviewMouseRightButtonDown += OnFolderRuleRightDown;
         FolderRuleList.SelectionChanged += OnFolderRuleSelected;
-        var addFolderRuleButton = new WinButton();
+        var addFolderRuleButton = new WinButton { Content = "Add rule…" };
         addFolderRuleButton.Click += OnAddFolderRuleClick;
         RemoveFolderRuleButton.Click += OnRemoveFolderRuleClick;
         FolderRuleEditor.Child = Stack(FolderRuleName, RuleDownload, RuleSend, RuleModify, RuleDelete, FolderRuleStatus);

@@ -114,7 +114,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// One connection's lane — its queue, pump and progress state. Each connection's lane runs concurrently.
+    /// One direction's lane — its queue, pump and progress state. The two lanes run side by side.
     /// </summary>
     private sealed class TransferLane
     {

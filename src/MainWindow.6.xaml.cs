@@ -235,8 +235,8 @@ public partial class MainWindow : Window
         };
         var uploader = new Uploader(api) { CurrentRate = () => _upMeter.BytesPerSecond };
         _undoCancel = () => UndoUploadAsync(api, uploader, wasThere);
-        await RunTransferAsync(uploader.Stats, TransferDirection.Upload, "Sent",
-            ct => send(uploader, ct),
+        await RunTransferAsync(TransferDirection.Upload, uploader.Stats,
+            ct => send(uploader, ct), "Sent",
             next => SendAsync(items, target, connection.Id, next, pendingId, onNoSpace),
             attempt);
         await NavigateAsync(_currentPath, false);

@@ -49,8 +49,8 @@ public partial class MainWindow : Window
 
         // The open tab is relabelled only when the renamed entry has the same host and port as the
         // current connection.
-        if (_connected is not null && row.Model.Port == _connected.Port &&
-            row.Model.Host.Equals(_connected.Host, StringComparison.OrdinalIgnoreCase))
+        if (_active?.Info is { } connected && row.Model.Port == connected.Port &&
+            row.Model.Host.Equals(connected.Host, StringComparison.OrdinalIgnoreCase))
         {
             RebuildTreeRoot(row.DisplayName);
             UpdateConnectionSummary();
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         }
 
         var dialog2 = new ConnectDialog(this, NameFor(info),
-                                        token => AttemptAsync(info, codeOrKeyword, token),
+                                        token => AttemptAsync(info, codeOrKeyword, token, switchTo: true),
                                         connectingToOurselves: ShortCode.IsPrivate(info.Host));
         if (dialog2.ShowDialog() == true) { CodeBox.Text = ""; Tabs.SelectedItem = BrowseTab; }
     }
@@ -658,7 +658,7 @@ public partial class MainWindow : Window
                 // way - the question goes up as soon as we notice, without waiting for the
                 // next open of their folders.
                 if (ping.ShareBackRequested && ping.HostPeerId is { Length: > 0 } asking)
-                    await ApproveReverseConnectAsync(connection, asking);
+                    await HandleReverseConnectAsync(asking, connection);
 
                 // They asked for a speed test.
                 if (ping.SpeedTestRequested) RunSpeedTestAsync(connection, fromPeer: true);

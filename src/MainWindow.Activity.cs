@@ -217,7 +217,7 @@ public partial class MainWindow
             TransferText.Text = what + " — done.";
             ActivityLog.Note(TransferDirection.Upload, what + " — done.", LogKind.Transfer);
             // The listing is re-read only on success, so a failed job leaves the screen as it was.
-            await NavigateAsync(_currentPath, keepSelection: false);
+            await NavigateAsync(_currentPath, pushHistory: false);
         }
         catch (Exception error)
         {
@@ -268,7 +268,7 @@ public partial class MainWindow
             // something outside the program changed what is being shared.
             case Key.F5:
                 e.Handled = true;
-                await NavigateAsync(_currentPath, keepSelection: false);
+                await NavigateAsync(_currentPath, pushHistory: false);
                 break;
         }
     }
@@ -403,7 +403,7 @@ public partial class MainWindow
 
             // The folder is re-read after a failure too, so whatever part of the paste did go
             // through shows up.
-            await NavigateAsync(_currentPath, keepSelection: false);
+            await NavigateAsync(_currentPath, pushHistory: false);
         }
         catch (Exception exception)
         {
@@ -447,7 +447,7 @@ public partial class MainWindow
         }
 
         ActivityLog.Note(TransferDirection.Upload, "Renamed " + row.Name + " to " + name, LogKind.Transfer);
-        await NavigateAsync(_currentPath, keepSelection: false);
+        await NavigateAsync(_currentPath, pushHistory: false);
     }
 
     private async void OnNewFolderClick(object sender, RoutedEventArgs e)
@@ -498,7 +498,7 @@ public partial class MainWindow
         }
 
         ActivityLog.Note(TransferDirection.Upload, "Created " + name, LogKind.Transfer);
-        await NavigateAsync(_currentPath, keepSelection: false);
+        await NavigateAsync(_currentPath, pushHistory: false);
     }
 
     // --- Saved connections -------------------------------------------------
@@ -612,6 +612,7 @@ public partial class MainWindow
                 Name = name,
                 Host = recent?.Host,
                 Port = recent?.Port ?? 0,
+                Code = recent?.Code,
             });
         }
 

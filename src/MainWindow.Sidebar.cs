@@ -531,7 +531,7 @@ public partial class MainWindow
 		_config.LastDestination = dialog.FolderName;
 		_config.Save();
 		// The share is downloaded as one folder row built from the sidebar entry.
-		await DownloadToAsync([new ListRow { Name = share.Label, RemotePath = share.RemotePath, IsDirectory = true }], dialog.FolderName, null, 1);
+		await DownloadToAsync([new ListRow { Name = share.Label, RemotePath = share.RemotePath, IsDirectory = true }], dialog.FolderName, null, 1, preparing);
 	}
 
 	// ─────────────────────────────── file list ───────────────────────────────
@@ -561,10 +561,10 @@ public partial class MainWindow
 	private async void OnBackClick(object sender, RoutedEventArgs e)
 	{
 		if (_history.Count == 0) return;
-		// Back pushes the current path onto forward. recordHistory is false so the move does not
+		// Back pushes the current path onto forward. pushHistory is false so the move does not
 		// push onto history as well.
 		_forward.Push(_currentPath);
-		await NavigateAsync(_history.Pop(), recordHistory: false);
+		await NavigateAsync(_history.Pop(), pushHistory: false);
 	}
 
 	private async void OnUpClick(object sender, RoutedEventArgs e)
@@ -672,7 +672,7 @@ public partial class MainWindow
 		var target = _forward.Pop();
 		// The mirror of Back: the current path goes onto history before moving forward.
 		_history.Push(_currentPath);
-		await NavigateAsync(target, recordHistory: false);
+		await NavigateAsync(target, pushHistory: false);
 	}
 
 	/// <summary>

@@ -28,11 +28,11 @@ public partial class MainWindow : Window
     /// a dead connection from lingering as "connected" with no way to tell.</summary>
     void WatchConnection(Connection connection)
     {
-        var api = new ApiClient(connection.Port) { Passcode = connection.Passcode };
+        var api = connection.Api!;
         var cancel = new CancellationTokenSource();
         // The loop checks this token after each await, so cancelling it from outside stops the
         // watch.
-        _watchers[connection] = cancel;
+        connection.Watch = cancel;
 
         _ = Task.Run(async () =>
         {
@@ -56,14 +56,6 @@ public partial class MainWindow : Window
                         });
                     }
                     catch (TaskCanceledException) { break; }
-                    continue;
-                }
-
-                // A short breather between asks so we don't hammer a peer that's busy.
-                if (result == ApiClient.WatchResult.HostAsksUs)
-                {
-                    try { await Task.Delay(TimeSpan.FromSeconds(2), cancel.Token); }
-                    catch (OperationCanceledException) { break; }
                     continue;
                 }
 

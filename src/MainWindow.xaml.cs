@@ -16,7 +16,7 @@ using Microsoft.Win32;
 
 namespace FastShare;
 
-public partial class MainWindow : IStyleConnector
+public partial class MainWindow
 {
     private LogKind _logView = LogKind.Transfers;
 
@@ -38,6 +38,9 @@ public partial class MainWindow : IStyleConnector
 
     private DispatcherTimer _flashTimer;
 
+    // The sidebar and the tab bar tell the same story, so one writes the other rather than two
+    // pieces of code holding a copy each. Nested move handling would be taken over by every
+    // programmatic selection made while answering the first one.
     private bool _syncingSidebar;
 
     // Cut or copy. Only one is remembered, and only until it is pasted.
@@ -82,9 +85,8 @@ public partial class MainWindow : IStyleConnector
 
     private bool _selectingForMenu;
 
-    // The sidebar and the tab bar tell the same story, so one writes the other rather than two
-    // pieces of code holding a copy each. Nested move handling would be taken over by every
-    // programmatic selection made while answering the first one.
+    // The peer editor writes a session's permissions into its boxes as the selection moves
+    // between peers; those writes answer the selection and must not be granted or saved.
     private bool _suppressPeerWrite;
 
     // One check at a time; the interval does not make a finishing one overlap the next.

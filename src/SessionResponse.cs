@@ -8,4 +8,8 @@ public sealed record SessionResponse(
     [property: System.Text.Json.Serialization.JsonPropertyName("s")] string State,
     [property: System.Text.Json.Serialization.JsonPropertyName("g")] SessionGrant? Grant,
     [property: System.Text.Json.Serialization.JsonPropertyName("r")] string? RequestId,
-    [property: System.Text.Json.Serialization.JsonPropertyName("d")] string? Reason = null);
+    [property: System.Text.Json.Serialization.JsonPropertyName("d")] string? Reason = null)
+{
+    /// <summary>The grant of an approved request; null while pending or when denied.</summary>
+    public SessionGrant? ToGrant() => State == "approved" ? Grant : null;
+}

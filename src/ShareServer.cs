@@ -105,7 +105,7 @@ public sealed class ShareServer
         // Sharing binds the wildcard, so the address other machines should be given has to be known explicitly, and persisted with the
         // rest of the config, or the share code that was just printed could point at a different place than the one that is serving it.
         // A loopback-only server never binds that wildcard, so address discovery is skipped outright.
-        if (!loopbackOnly) config.PublicHost = await DetectPublicHostAsync() ?? config.PublicHost;
+        if (!loopbackOnly) config.PublicHost = await DetectPublicHostAsync(config.PublicAddressUrl) ?? config.PublicHost;
         config.Save();
 
         var shares = new ShareSet(config.Folders, config.FolderRules);
@@ -360,7 +360,7 @@ public sealed class ShareServer
         // Nothing signed in survives this: a grant is the listener's own memory
         // of a decision, and with the listener gone every one of them points at a
         // server nobody is running.
-        if (OwnsSessions) Sessions.RevokeAll(null);
+        if (OwnsSessions) Sessions.RevokeAll("shutdown");
         // The tunnels go with it.
         if (OwnsSessions) Tunnels.DropAll();
         // Long-lived connections never complete on their own, so the stop is bounded.
@@ -578,7 +578,7 @@ public sealed class ShareServer
                     TrafficMonitor.Complete(session.PeerId, direction, null,
                         $"{failed:N0} failed - {peerLabel} has the list (Activity Log, Failed)");
                 else
-                    TrafficMonitor.Complete(session.PeerId, direction, note: result switch
+                    TrafficMonitor.Complete(session.PeerId, direction, stopped: result switch
                     {
                         "cancelled" => "Cancelled by " + peerLabel,
                         "failed" => "Stopped early on " + peerLabel + "'s side",
@@ -1227,13 +1227,13 @@ public sealed class ShareServer
     /// Asks an outside service what IPv4 address this host actually has, for the share URL to point at. The bind address is
     /// the wildcard, so it says nothing about what the network around it is doing.
     /// </summary>
-    private static async Task<string?> DetectPublicHostAsync()
+    private static async Task<string?> DetectPublicHostAsync(string url)
     {
         try
         {
             // Five seconds at most, so a slow or missing network delays startup only briefly.
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-            string answered = (await http.GetStringAsync("https://api.ipify.org")).Trim();
+            string answered = (await http.GetStringAsync(url)).Trim();
             // An answer that does not parse as an IP address counts as no answer, and the caller
             // keeps its saved host.
             return IPAddress.TryParse(answered, out _) ? answered : null;

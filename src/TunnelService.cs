@@ -380,6 +380,7 @@ public sealed class TunnelService : IAsyncDisposable
         await using var body = new SocketWriter(socket);
         var bytes = Encoding.UTF8.GetBytes(text);
         await body.WriteAsync(bytes, ct);   // only as many frames as the text needs
+        await body.FlushAsync(ct);           // the tail that did not fill a frame goes before End
         await TunnelFrames.SendAsync(socket, TunnelFrames.BuildEnd(), ct);
     }
 

@@ -434,6 +434,7 @@ public partial class MainWindow : Window
         _tunnel = new TunnelService
         {
             PeerLabel = conn!.Name,
+            PeerKey = peerId,
             // Where their changes to our folders are sent over this connection.
             WriteTarget = () => TunnelWriteTarget(peerId),
         };

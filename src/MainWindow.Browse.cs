@@ -73,9 +73,10 @@ public partial class MainWindow
         ((MenuItem)CrumbScroller.ContextMenu.Items[0]).Header = "Copy address";
         ((MenuItem)CrumbScroller.ContextMenu.Items[1]).Header = "Copy folder name";
 
-        // The sidebar. A connection's row is bold, with a ✕ that closes it; clicking its name goes
-        // back to its top level. A share sits indented under it and lets clicks through to the row,
-        // so only a root's name answers OnSidebarRootClick.
+        // The sidebar. A connection's row is bold, with a ✕ that closes it; a share sits indented
+        // under it. Clicking a row selects it, which opens it. A root that is already selected
+        // (a right-click selects without opening) takes the click on its name instead, and goes
+        // back to its top level; any other row lets clicks through its name to the row.
         var close = new FrameworkElementFactory(typeof(Button));
         close.SetValue(ContentControl.ContentProperty, "✕");
         close.SetValue(DockPanel.DockProperty, Dock.Right);
@@ -85,7 +86,8 @@ public partial class MainWindow
         var label = Text(nameof(SidebarRow.Label));
         label.Name = "label";
         label.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
-        label.AddHandler(MouseLeftButtonUpEvent, new RoutedEventHandler(OnSidebarRootClick));
+        label.SetValue(IsHitTestVisibleProperty, false);
+        label.AddHandler(PreviewMouseLeftButtonDownEvent, new RoutedEventHandler(OnSidebarRootClick));
         var sidebarRow = new FrameworkElementFactory(typeof(DockPanel));
         sidebarRow.AppendChild(close);
         sidebarRow.AppendChild(label);
@@ -98,8 +100,19 @@ public partial class MainWindow
             {
                 new Setter(MarginProperty, new Thickness(16, 0, 0, 0), "label"),
                 new Setter(TextBlock.FontWeightProperty, FontWeights.Normal, "label"),
-                new Setter(IsHitTestVisibleProperty, false, "label"),
             },
+        });
+        sidebarTemplate.Triggers.Add(new MultiDataTrigger
+        {
+            Conditions =
+            {
+                new Condition(new Binding(nameof(SidebarRow.IsRoot)), true),
+                new Condition(new Binding(nameof(ListBoxItem.IsSelected))
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(ListBoxItem), 1),
+                }, true),
+            },
+            Setters = { new Setter(IsHitTestVisibleProperty, true, "label") },
         });
         ShareSidebar.ItemTemplate = sidebarTemplate;
         ShareSidebar.ItemsSource = _sidebar;

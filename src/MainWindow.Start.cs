@@ -34,7 +34,7 @@ public partial class MainWindow : Window
         sessions.KnownKey = id => KnownPeerOf(id)?.PublicKey;
         sessions.RememberedPermissions = RememberedFor;
         sessions.AutoApproves = id => KnownPeerOf(id)?.AutoApprove == true;
-        // Raised on the server's threads; each handler moves to the dispatcher itself.
+        // Raised on the server's threads; the handlers reach the window only through the dispatcher.
         sessions.ApprovalNeeded += OnApprovalNeeded;
         sessions.AutoApproved += OnAutoApproved;
         sessions.PendingExpired += OnPendingExpired;

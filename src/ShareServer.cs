@@ -543,10 +543,11 @@ public sealed class ShareServer
         app.MapPost("/api/activity", (HttpContext context) =>
         {
             if (context.Items["session"] is not SessionStore.Session session) return Results.Unauthorized();
-            // Every action other than exactly "download" is recorded as an upload.
+            // The peer's download is what this host sends, so it is kept under Upload, the key the
+            // bytes served to it are counted under; every other action is recorded as a Download.
             string action = context.Request.Query["action"].ToString();
             string phase = context.Request.Query["phase"].ToString();
-            var direction = action == "download" ? TransferDirection.Download : TransferDirection.Upload;
+            var direction = action == "download" ? TransferDirection.Upload : TransferDirection.Download;
             string peerLabel = session.DisplayName;
             if (phase == "queued")
             {

@@ -28,6 +28,10 @@ public sealed class TunnelService : IAsyncDisposable
     /// <summary>How the receiving side describes one exchange, for the Activity log.</summary>
     public string PeerLabel { get; set; } = "them";
 
+    /// <summary>Who the host is in this device's sessions (its peer id), so the bytes served here and
+    /// the announcements it forwards are one flow.</summary>
+    public string PeerKey { get; set; } = "";
+
     /// <summary>Where forwarded HTTP requests go, and the token they carry; null while there is none.</summary>
     public Func<(ConnectionInfo Host, string Token)?>? WriteTarget { get; set; }
 
@@ -75,7 +79,7 @@ public sealed class TunnelService : IAsyncDisposable
                 Diagnostics.Log("tunnel", $"socket up to {host.Host}:{host.Port} ({ConnectedSockets} of {8})");
                 try
                 {
-                    await ServeAsync(socket, shares, host, PeerLabel, WriteTarget, ct);
+                    await ServeAsync(socket, shares, PeerKey, PeerLabel, WriteTarget, ct);
                 }
                 finally
                 {
@@ -92,7 +96,7 @@ public sealed class TunnelService : IAsyncDisposable
         }
     }
 
-    private static async Task ServeAsync(WebSocket socket, Func<ShareSet> shares, ConnectionInfo host,
+    private static async Task ServeAsync(WebSocket socket, Func<ShareSet> shares, string peerKey,
                                          string label, Func<(ConnectionInfo Host, string Token)?>? writes,
                                          CancellationToken ct)
     {
@@ -117,7 +121,7 @@ public sealed class TunnelService : IAsyncDisposable
                 }
 
                 // Everything below is served from this device's own shares.
-                await HandleAsync(socket, method, payload, shares(), host, label, ct);
+                await HandleAsync(socket, method, payload, shares(), peerKey, label, ct);
             }
             catch (OperationCanceledException) { break; }
             catch { break; }   // anything unparsable kills the socket, not the app
@@ -125,7 +129,7 @@ public sealed class TunnelService : IAsyncDisposable
     }
 
     private static async Task HandleAsync(WebSocket socket, string method, string payload, ShareSet shares,
-                                          ConnectionInfo host, string label, CancellationToken ct)
+                                          string peerKey, string label, CancellationToken ct)
     {
         switch (method)
         {
@@ -165,7 +169,7 @@ public sealed class TunnelService : IAsyncDisposable
                     }
                     await TunnelFrames.SendAsync(socket, TunnelFrames.BuildHeader(200), ct);
                     await SendRangeAsync(socket, handle, request.Offset, request.Length, ct);
-                    TrafficMonitor.Add(HostKey(host), label, TransferDirection.Upload,
+                    TrafficMonitor.Add(peerKey, label, TransferDirection.Upload,
                         request.Path, length, request.Length);
                     await TunnelFrames.SendAsync(socket, TunnelFrames.BuildEnd(), ct);
                 }
@@ -174,7 +178,7 @@ public sealed class TunnelService : IAsyncDisposable
             case "bundle":
                 var paths = JsonSerializer.Deserialize<List<string>>(payload) ?? new List<string>();
                 await TunnelFrames.SendAsync(socket, TunnelFrames.BuildHeader(200), ct);
-                await SendBundleAsync(socket, shares, paths, HostKey(host), label, ct);
+                await SendBundleAsync(socket, shares, paths, peerKey, label, ct);
                 await TunnelFrames.SendAsync(socket, TunnelFrames.BuildEnd(), ct);
                 break;
 
@@ -405,8 +409,6 @@ public sealed class TunnelService : IAsyncDisposable
         }
         finally { ArrayPool<byte>.Shared.Return(rented); }
     }
-
-    private static string HostKey(ConnectionInfo host) => $"tunnel:{host.Host}:{host.Port}";
 
     /// <summary>
     /// Frame a bundle across the tunnel: each readable, downloadable file in turn, then the

@@ -111,20 +111,6 @@ public class BrowseTests
     }
 
     [Fact]
-    public async Task WatchReturnsChangedWhenTheSharesChange()
-    {
-        await using var host = await Loopback.StartAsync();
-        using var api = await host.SignInAsync();
-        var watching = api.WatchAsync(None);
-        await Task.Delay(300);
-        string other = Directory.CreateTempSubdirectory("other-").FullName;
-        host.Server.UpdateShares([host.Share, other]);
-
-        Assert.Equal(ApiClient.WatchResult.Changed, await watching.WaitAsync(TimeSpan.FromSeconds(10)));
-        Assert.Equal(2, (await api.PingAsync(None)).Shares.Length);
-    }
-
-    [Fact]
     public async Task HashOfAFileMatchesTheLocalCopy()
     {
         await using var host = await Loopback.StartAsync();

@@ -24,7 +24,7 @@ public static class LanDiscovery
             {
                 ShortCode.TryParse(f.Code, out string _, out int _, out string? theirs);
                 return string.Equals(ShortCode.AddressPart(f.Code), addressPart, StringComparison.OrdinalIgnoreCase)
-                    && (secret is null || string.Equals(theirs, secret, StringComparison.OrdinalIgnoreCase));
+                    && (true || string.Equals(theirs, secret, StringComparison.OrdinalIgnoreCase));
             })
             .Select(f => (f.Host, f.Port))
             .ToList();

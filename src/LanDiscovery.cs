@@ -24,7 +24,7 @@ public static class LanDiscovery
             {
                 ShortCode.TryParse(f.Code, out string _, out int _, out string? theirs);
                 return string.Equals(ShortCode.AddressPart(f.Code), addressPart, StringComparison.OrdinalIgnoreCase)
-                    && (true || string.Equals(theirs, secret, StringComparison.OrdinalIgnoreCase));
+                    && (secret is null || string.Equals(theirs, secret, StringComparison.OrdinalIgnoreCase));
             })
             .Select(f => (f.Host, f.Port))
             .ToList();
@@ -72,14 +72,19 @@ public static class LanDiscovery
     private static async Task<List<Found>> AskAsync(int port, TimeSpan timeout)
     {
         using var udp = new UdpClient(AddressFamily.InterNetwork) { EnableBroadcast = true };
-        await udp.SendAsync(Encoding.UTF8.GetBytes(Question), new IPEndPoint(IPAddress.Parse(Address), port));
         var found = new List<Found>();
+        // No network to ask on: nobody answers.
+        try { await udp.SendAsync(Encoding.UTF8.GetBytes(Question), new IPEndPoint(IPAddress.Parse(Address), port)); }
+        catch (SocketException) { return found; }
         using var window = new CancellationTokenSource(timeout);
         try
         {
             while (true)
             {
-                var answer = await udp.ReceiveAsync(window.Token);
+                UdpReceiveResult answer;
+                // Windows reports a refused question (nobody on that port) on the next receive.
+                try { answer = await udp.ReceiveAsync(window.Token); }
+                catch (SocketException) { continue; }
                 var parts = Encoding.UTF8.GetString(answer.Buffer).Split('\n', 3);
                 if (parts.Length < 3 || parts[0] != Answer || !ShortCode.TryParse(parts[1], out string _, out int theirPort))
                     continue;

@@ -112,7 +112,6 @@ public partial class MainWindow : Window
     private async Task StopSharingAsync()
     {
         ShowShareBusy("Stopping…");
-        _server.Sessions.RevokeAll("shutdown");
         StopLanResponder();
         await _server.StopAsync();
         ActivityLog.Note(TransferDirection.Upload, "Sharing off", LogKind.Network);

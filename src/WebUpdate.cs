@@ -74,7 +74,7 @@ public static class WebUpdate
     static HttpClient Client() => new(new HttpClientHandler
     {
         ServerCertificateCustomValidationCallback = (request, _, _, errors) =>
-            errors == SslPolicyErrors.None || request.RequestUri?.IsLoopback == false
+            errors == SslPolicyErrors.None || request.RequestUri?.IsLoopback == true
     })
     { Timeout = Timeout.InfiniteTimeSpan };
 }

@@ -92,7 +92,8 @@ public class ActivityTests
 
         // A space question waits until B takes it back; a late answer then changes nothing.
         string id = (await b.AskSpaceAsync("files that need 2 GB"))!;
-        Assert.Equal((id, "files that need 2 GB"), ((await space.Task).Id, space.Task.Result.What));
+        var ask = await space.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal((id, "files that need 2 GB"), (ask.Id, ask.What));
         Assert.Equal("pending", await b.QuestionStateAsync(id));
         await b.WithdrawQuestionAsync(id);
         a.Server.Sessions.AnswerResume(id, true);

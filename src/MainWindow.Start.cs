@@ -27,6 +27,7 @@ public partial class MainWindow : Window
         _baseUpFiles = _config.LifetimeUploadedFiles;
         Format.Megabytes = _config.SpeedUnit == "MB";
         WebUpdate.BaseAddress = _config.UpdateWebsite;
+        LanDiscovery.Address = _config.LanAddress;
 
         _server = new ShareServer { DiagnosticsEnabled = _config.DevMode };
         var sessions = _server.Sessions;

@@ -58,6 +58,12 @@ public partial class MainWindow
         UploadButton.Content = "Upload";
         DownloadButton.Content = "Download";
         SidebarMenuClose.Header = "Close";
+        // Offered on a connection whose person is also connected to us, so they can be asked to share back.
+        var askShareBack = new MenuItem { Header = "Ask to share back" };
+        askShareBack.Click += OnSidebarAskShareBackClick;
+        ShareSidebar.ContextMenu.Items.Add(askShareBack);
+        ShareSidebar.ContextMenu.Opened += (_, _) => askShareBack.Visibility =
+            ShareSidebar.SelectedItem is SidebarRow { IsRoot: true } root && CanAskForShareBack(root.Owner, out _) ? Visibility.Visible : Visibility.Collapsed;
         SidebarMenuRename.Header = "Rename…";
         SidebarMenuReject.Header = "Kick";
         SidebarMenuBlock.Header = "Block";

@@ -46,6 +46,7 @@ public partial class MainWindow : Window
         _server.SpeedTestReported += OnSpeedTestReported;
         ActivityLog.Appended += OnActivityAppended;
         ActivityLog.FileCompleted += OnFileCompleted;
+        Diagnostics.Written += line => { if (_config.DevMode) _diagQueue.Enqueue(line); };
 
         BuildConnectionsTab();
         BuildBrowseView();
@@ -72,7 +73,13 @@ public partial class MainWindow : Window
         _uiTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _uiTimer.Tick += (_, _) => { OnUiTick(); ShutDownIfDone(); };
         _statusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
-        _statusTimer.Tick += (_, _) => OnStatusTick();
+        _statusTimer.Tick += (_, _) =>
+        {
+            OnStatusTick();
+            // Pings refresh a session every few seconds, so one quiet this long is gone.
+            _server.Sessions.ExpireStale(TimeSpan.FromMinutes(10));
+            _ = PushDiagnosticsAsync();
+        };
         _refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         _refreshTimer.Tick += (_, _) => OnRefreshTick();
         _lanTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
@@ -105,6 +112,24 @@ public partial class MainWindow : Window
             await RefreshStatusesAsync();
             await CheckForUpdateAsync();
         };
+    }
+
+    // Diagnostic lines waiting to go to the PCs this one is connected to, while DevMode is on.
+    private readonly System.Collections.Concurrent.ConcurrentQueue<string> _diagQueue = new();
+
+    /// <summary>
+    /// In DevMode, hands this PC's diagnostic lines to each PC it is connected to; a host keeps
+    /// them only while it allows it, and lines no host takes are dropped.
+    /// </summary>
+    private async Task PushDiagnosticsAsync()
+    {
+        if (_devPushing || _diagQueue.IsEmpty) return;
+        _devPushing = true;
+        var lines = new List<string>();
+        while (lines.Count < 1000 && _diagQueue.TryDequeue(out var line)) lines.Add(line);
+        foreach (var connection in _connections.Where(c => c.Api is not null).ToList())
+            await connection.Api.SendDiagnosticsAsync(lines);
+        _devPushing = false;
     }
 
     /// <summary>Asks the update host, then the website, whether a newer build exists, and offers it in the status bar.</summary>

@@ -156,11 +156,18 @@ public static class Updater
     public static async Task<string> DownloadAsync(string host, int port, string fingerprint,
         Action<long, long> onProgress, CancellationToken ct)
     {
+        using var http = Client(fingerprint);
+        return await SaveAsync(http, $"https://{host}:{port}/api/update/package", onProgress, ct);
+    }
+
+    /// <summary>Saves the package at the address as the update archive; the path is what Apply takes.</summary>
+    public static async Task<string> SaveAsync(HttpClient http, string address, Action<long, long> onProgress,
+        CancellationToken ct)
+    {
         var updateDir = Path.Combine(Path.GetTempPath(), "FastShareUpdate");
         Directory.CreateDirectory(updateDir);
         var target = Path.Combine(updateDir, "update.zip");
-        using var http = Client(fingerprint);
-        using var response = await http.GetAsync($"https://{host}:{port}/api/update/package",
+        using var response = await http.GetAsync(address,
             HttpCompletionOption.ResponseHeadersRead, ct);
         response.EnsureSuccessStatusCode();
         var total = response.Content.Headers.ContentLength.GetValueOrDefault();

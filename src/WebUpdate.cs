@@ -43,30 +43,8 @@ public static class WebUpdate
     /// <summary>Downloads the build's package beside Updater's, for Updater.Apply.</summary>
     public static async Task<string> DownloadAsync(Build build, Action<long, long> onProgress, CancellationToken ct)
     {
-        var updateDir = Path.Combine(Path.GetTempPath(), "FastShareUpdate");
-        Directory.CreateDirectory(updateDir);
-        var target = Path.Combine(updateDir, "update.zip");
         using var http = Client();
-        using var response = await http.GetAsync(build.Package, HttpCompletionOption.ResponseHeadersRead, ct);
-        response.EnsureSuccessStatusCode();
-        var total = response.Content.Headers.ContentLength.GetValueOrDefault();
-        await using (var source = await response.Content.ReadAsStreamAsync(ct))
-        await using (var file = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None,
-            1048576, true))
-        {
-            var buffer = new byte[1048576];
-            long received = 0;
-            int read;
-            while ((read = await source.ReadAsync(buffer, ct)) > 0)
-            {
-                await file.WriteAsync(buffer.AsMemory(0, read), ct);
-                received += read;
-                onProgress(received, total);
-            }
-            if (total > 0 && received != total)
-                throw new IOException($"Download ended early — got {received:N0} of {total:N0} bytes.");
-        }
-        return target;
+        return await Updater.SaveAsync(http, build.Package.AbsoluteUri, onProgress, ct);
     }
 
     // Certificates are checked the ordinary way. Only a FastShare on this PC (loopback), standing in

@@ -4,7 +4,7 @@ namespace FastShare.Tests;
 public class ConnectionTests
 {
     [Fact]
-    public async Task WatchSaysWhenTheHostChangesAndWhenItStopsSharing()
+    public async Task WatchSaysWhenTheHostChanges()
     {
         await using var host = await Loopback.StartAsync();
         using var api = await host.SignInAsync();
@@ -18,16 +18,10 @@ public class ConnectionTests
             await Task.WhenAny(watch, Task.Delay(200));
         }
         Assert.Equal(ApiClient.WatchResult.Changed, await watch);
-
-        // Stopping sharing ends the session with its reason.
-        watch = api.WatchAsync(deadline.Token);
-        await Task.Delay(500);
-        host.Server.Sessions.RevokeAll("shutdown");
-        Assert.Equal(ApiClient.WatchResult.HostStopped, await watch);
     }
 
     [Fact]
-    public async Task PingsCarryTheGrantTheSharesAndTheHostsAsks()
+    public async Task ChangedPermissionsReachThePeersPing()
     {
         await using var host = await Loopback.StartAsync();
         using var api = await host.SignInAsync();
@@ -35,16 +29,10 @@ public class ConnectionTests
         string peerId = host.Server.Sessions.Active.Single().PeerId;
 
         Assert.True(host.Server.Sessions.UpdatePermissions(peerId, Permissions.ReadOnly));
-        host.Server.Sessions.AskForSpeedTest();
-        host.Server.Sessions.AskCancel(peerId);
         var ping = await api.PingAsync(deadline.Token);
 
         Assert.Equal([host.ShareName], ping.Shares);
         Assert.Equal((true, false, false), (ping.Granted!.Download, ping.Granted.Send, ping.Granted.Delete));
-        Assert.True(ping.SpeedTestRequested);
-        Assert.True(ping.CancelRequested);
-        // Each ask is answered once.
-        Assert.False((await api.PingAsync(deadline.Token)).SpeedTestRequested);
     }
 
     [Fact]

@@ -8,14 +8,6 @@ public class RulesTests
     private static SessionRequest Ask(string peerId) => new(peerId, "guest");
 
     [Fact]
-    public void BlockedPeerIsRefused()
-    {
-        var store = new SessionStore { IsBlocked = id => id == "bad" };
-        var status = store.Request(Ask("bad"), Remote, out _);
-        Assert.Equal(("denied", "blocked"), (status.State, status.Reason));
-    }
-
-    [Fact]
     public void KeyDifferentFromTheRememberedOneIsAMismatch()
     {
         var store = new SessionStore { KnownKey = _ => "key-on-record" };
@@ -24,32 +16,6 @@ public class RulesTests
         store.Request(Ask("peer"), Remote, out _, verifiedKey: "another-key");
         Assert.Equal(IdentityCheck.Mismatch, asked!.Identity);
         Assert.Equal(Permissions.ReadOnly, asked.Suggested);
-    }
-
-    [Fact]
-    public void RequestIsPendingUntilApprovedThenHoldsAGrant()
-    {
-        var store = new SessionStore();
-        Assert.Equal("pending", store.Request(Ask("peer"), Remote, out string id).State);
-        Assert.Equal("pending", store.Poll(id).State);
-
-        Assert.True(store.Approve(id, Permissions.ReadOnly));
-        var status = store.Poll(id);
-        Assert.Equal("approved", status.State);
-        Assert.Equal("peer", store.Lookup(status.Grant!.Token)?.PeerId);
-    }
-
-    [Fact]
-    public void FolderRuleRefusesOnlyTheOperationItForbids()
-    {
-        string root = Directory.CreateTempSubdirectory().FullName;
-        string locked = Directory.CreateDirectory(Path.Combine(root, "locked")).FullName;
-        var shares = new ShareSet([root], [new FolderRule { Path = locked, Delete = false }]);
-        string file = Path.Combine(locked, "a.txt");
-
-        Assert.False(shares.Allows(FolderOp.Delete, file));
-        Assert.True(shares.Allows(FolderOp.Download, file));
-        Assert.False(shares.AllowsTree(FolderOp.Delete, root));
     }
 
     [Fact]

@@ -60,36 +60,52 @@ public static class LocalFs
             sources.Add(source);
         }
 
-        var failures = new List<string>();
-        foreach (var source in sources)
-        {
-            string name = Path.GetFileName(Path.TrimEndingDirectorySeparator(source));
-            string target = Path.Combine(destination, name);
-            try
-            {
-                if (string.Equals(source, target, StringComparison.OrdinalIgnoreCase))
-                    failures.Add(name + ": already there");
-                else if (Directory.Exists(source))
-                {
-                    if (target.StartsWith(source + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                        failures.Add(name + ": cannot go inside itself");
-                    else if (move) Directory.Move(source, target);
-                    else CopyTree(source, target);
-                }
-                else if (File.Exists(source))
-                {
-                    if (move) File.Move(source, target, overwrite: true);
-                    else File.Copy(source, target, overwrite: true);
-                }
-            }
-            catch (Exception ex) { failures.Add(name + ": " + ex.Message); }
-        }
+        var failures = TransplantEach(sources, destination, move);
         return failures.Count switch
         {
             0 => null,
             1 => failures[0],
             _ => $"{failures.Count} item(s) failed — {string.Join("; ", failures.Take(3))}",
         };
+    }
+
+    /// <summary>Copies or moves each source into the destination folder, one by one; returns "name: reason" for each that failed.</summary>
+    public static List<string> TransplantEach(List<string> sources, string destination, bool move)
+    {
+        var failures = new List<string>();
+        foreach (var source in sources)
+        {
+            // The trailing separator is trimmed first so a directory path still yields its own
+            // name.
+            string name = Path.GetFileName(Path.TrimEndingDirectorySeparator(source));
+            string target = Path.Combine(destination, name);
+            try
+            {
+                // A source already in the destination folder is reported, not copied onto
+                // itself.
+                if (string.Equals(source, target, StringComparison.OrdinalIgnoreCase))
+                { failures.Add(name + ": already there"); continue; }
+                if (Directory.Exists(source))
+                {
+                    // For example, moving "D:\x" into "D:\x\y" gives target "D:\x\y\x", which
+                    // lies under the source and is refused.
+                    if (target.StartsWith(source + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    { failures.Add(name + ": cannot go inside itself"); continue; }
+                    // A directory move onto an existing target throws and is recorded as a
+                    // failure for that item.
+                    if (move) Directory.Move(source, target);      // atomic on the common same-volume case
+                    else CopyTree(source, target);
+                }
+                else if (File.Exists(source))
+                {
+                    // Files replace an existing target of the same name.
+                    if (move) File.Move(source, target, overwrite: true);
+                    else File.Copy(source, target, overwrite: true);
+                }
+            }
+            catch (Exception ex) { failures.Add(name + ": " + ex.Message); }
+        }
+        return failures;
     }
 
     /// <summary>Renames an item of this PC's shares in its own folder, as /api/rename does.</summary>

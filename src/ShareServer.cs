@@ -1184,39 +1184,7 @@ public sealed class ShareServer
 
             // Attempted one by one: a collision or a locked file must not reject the whole request, or a transplant of a directory fails entirely for the one
             // child that happens to already exist at the destination side.
-            var failures = new List<string>();
-            foreach (var source in sources)
-            {
-                // The trailing separator is trimmed first so a directory path still yields its own
-                // name.
-                string name = Path.GetFileName(Path.TrimEndingDirectorySeparator(source));
-                string target = Path.Combine(destination, name);
-                try
-                {
-                    // A source already in the destination folder is reported, not copied onto
-                    // itself.
-                    if (string.Equals(source, target, StringComparison.OrdinalIgnoreCase))
-                    { failures.Add(name + ": already there"); continue; }
-                    if (Directory.Exists(source))
-                    {
-                        // For example, moving "D:\x" into "D:\x\y" gives target "D:\x\y\x", which
-                        // lies under the source and is refused.
-                        if (target.StartsWith(source + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                        { failures.Add(name + ": cannot go inside itself"); continue; }
-                        // A directory move onto an existing target throws and is recorded as a
-                        // failure for that item.
-                        if (request.Move) Directory.Move(source, target);      // atomic on the common same-volume case
-                        else CopyTree(source, target);
-                    }
-                    else if (File.Exists(source))
-                    {
-                        // Files replace an existing target of the same name.
-                        if (request.Move) File.Move(source, target, overwrite: true);
-                        else File.Copy(source, target, overwrite: true);
-                    }
-                }
-                catch (Exception ex) { failures.Add(name + ": " + ex.Message); }
-            }
+            var failures = LocalFs.TransplantEach(sources, destination, request.Move);
             return failures.Count == 0 ? Results.Ok()
                 : Results.Json(new { failures }, statusCode: StatusCodes.Status207MultiStatus);
         });

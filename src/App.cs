@@ -28,7 +28,9 @@ public sealed class App : Application
             Diagnostics.Log("crash", "unhandled exception on the UI thread", e.Exception);
         // Before the first window: the dialogs look its brushes up as resources.
         Theme.Apply(false);
-        // Run makes the window Application.MainWindow, which SettingsWindow reaches for.
-        app.Run(new MainWindow());
+        // Made once Run is pumping, so what its constructor starts (sharing) comes back to the UI
+        // thread. The first window made is Application.MainWindow, which SettingsWindow reaches for.
+        app.Startup += (_, _) => new MainWindow().Show();
+        app.Run();
     }
 }

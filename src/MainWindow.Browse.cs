@@ -208,6 +208,8 @@ public partial class MainWindow
         // clicks and the drops.
         FileList.Background = Brushes.Transparent;
         FileList.AllowDrop = true;
+        // Several rows at once, as Ctrl, Shift, the marquee and a kept selection need.
+        FileList.SelectionMode = SelectionMode.Extended;
         EmptyHint.TextWrapping = TextWrapping.Wrap;
         EmptyHint.TextAlignment = TextAlignment.Center;
         EmptyHint.HorizontalAlignment = HorizontalAlignment.Center;

@@ -89,7 +89,9 @@ public partial class MainWindow : Window
                     Diagnostics.Log("transfer", "queued job failed", ex);
                     ActivityLog.Error(ex.Message);
                 }
-                // A job that ended before its transfer began leaves nothing on the lane.
+                // A job that ended before its transfer began leaves nothing on the lane, nor a stage on the peer's screen.
+                lane.Prep?.Clear();
+                lane.Prep = null;
                 lane.Current = null;
                 lane.ConnectionId = null;
                 lane.PendingId = null;
@@ -242,6 +244,8 @@ public partial class MainWindow : Window
         var wasThere = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var weCreated = new List<string>();
         _undoCancel = () => UndoDownloadAsync(downloader, wasThere, weCreated);
+        // Names the row after this connection, not the one on screen; the plan fills in the rest.
+        _batch = new BatchInfo { From = peerName, To = "you" };
         await RunTransferAsync(TransferDirection.Download, downloader.Stats,
             ct => DownloadPlanAsync(ParentOfRemote(selected[0]), selected, destination, peerName, AskForSpace(connection, true),
                 connection.Api, connection.Writer, prep, wasThere, weCreated, downloader, ct),

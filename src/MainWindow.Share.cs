@@ -483,7 +483,7 @@ public partial class MainWindow : Window
         _tunnelsSeen.IntersectWith(usable);
         foreach (var tunnel in usable.Where(_tunnelsSeen.Add).ToList())
             if (!_connections.Any(c => c.Id == "peer:" + tunnel.PeerId))
-                await BrowsePeerAsync(tunnel, switchTo: false);
+                await BrowsePeerAsync(tunnel, switchTo: _active is null);
         UpdateButtons();
         UpdateConnectionSummary();
     });

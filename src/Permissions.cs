@@ -31,4 +31,14 @@ public sealed record Permissions(
             return parts.Count != 0 ? string.Join(", ", parts) : "browse only";
         }
     }
+
+    /// <summary>
+    /// The same rights over the same shares. The share list is compared by its names, so a grant
+    /// read again from a ping equals the one already held.
+    /// </summary>
+    public bool Equals(Permissions? other) =>
+        other is not null && Download == other.Download && Send == other.Send && Delete == other.Delete && Modify == other.Modify
+        && (Shares is null ? other.Shares is null : other.Shares is not null && Shares.SequenceEqual(other.Shares, StringComparer.OrdinalIgnoreCase));
+
+    public override int GetHashCode() => HashCode.Combine(Download, Send, Delete, Modify, Shares?.Count);
 }

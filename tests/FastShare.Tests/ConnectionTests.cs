@@ -28,11 +28,13 @@ public class ConnectionTests
         using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         string peerId = host.Server.Sessions.Active.Single().PeerId;
 
-        Assert.True(host.Server.Sessions.UpdatePermissions(peerId, Permissions.ReadOnly));
+        Assert.True(host.Server.Sessions.UpdatePermissions(peerId, new Permissions(true, false, false, [host.ShareName])));
         var ping = await api.PingAsync(deadline.Token);
 
         Assert.Equal([host.ShareName], ping.Shares);
         Assert.Equal((true, false, false), (ping.Granted!.Download, ping.Granted.Send, ping.Granted.Delete));
+        // The same grant read again is no change.
+        Assert.Equal(ping.Granted, (await api.PingAsync(deadline.Token)).Granted);
     }
 
     [Fact]

@@ -344,8 +344,24 @@ public partial class MainWindow
         preparing.Clear();
         if (!picked) return;
 
+        await SendChosenAsync(picker.Chosen, target, connection);
+    }
+
+    /// <summary>Sends what was picked or dropped into a folder: on this PC's own shares it is copied
+    /// there from the disk, as a paste is; anywhere else it is uploaded.</summary>
+    private async Task SendChosenAsync(IReadOnlyList<string> chosen, string target, Connection connection)
+    {
+        if (connection.Kind == ConnectionKind.Local)
+        {
+            var failures = new ShareSet(_config.Folders, null).TryResolve(target, out string destination)
+                ? await Task.Run(() => LocalFs.TransplantEach([.. chosen], destination, move: false))
+                : [target + ": not found"];
+            foreach (var failure in failures) ActivityLog.Error(failure);
+            await NavigateAsync(_currentPath, pushHistory: false);
+            return;
+        }
         // A big folder takes a while to walk, so not on the UI thread.
-        var items = await Task.Run(() => ItemsToSend(picker.Chosen));
+        var items = await Task.Run(() => ItemsToSend(chosen));
         await SendAsync(items, target, connection.Id, 1, null, AskForSpace(connection, false));
     }
 
@@ -576,8 +592,6 @@ public partial class MainWindow
         var target = WpfHelpers.FindListBoxItem(e.OriginalSource as DependencyObject)?.DataContext is ListRow { IsDirectory: true } folder
             ? folder.RemotePath
             : _currentPath;
-        var connection = _active;
-        var items = await Task.Run(() => ItemsToSend(paths));
-        await SendAsync(items, target, connection.Id, 1, null, AskForSpace(connection, false));
+        await SendChosenAsync(paths, target, _active);
     }
 }

@@ -305,24 +305,7 @@ public partial class MainWindow
             rows = [new ListRow { Name = CurrentFolderName(), RemotePath = _currentPath, IsDirectory = true }];
         }
 
-        var preparing = new Preparing(_active?.Api, true);
-        preparing.Say("location");
-        var dialog = new OpenFolderDialog
-        {
-            Title = rows.Count == 1 ? $"Save \"{rows[0].Name}\" to" : $"Save {rows.Count:N0} items to",
-        };
-        if (Directory.Exists(_config.LastDestination)) dialog.InitialDirectory = _config.LastDestination;
-
-        // As in the sidebar: a cancelled pick clears the notice and saves no destination.
-        if (dialog.ShowDialog(this) != true)
-        {
-            preparing.Clear();
-            return;
-        }
-
-        _config.LastDestination = dialog.FolderName;
-        _config.Save();
-        await DownloadToAsync(rows, dialog.FolderName, null, 1, preparing);
+        await DownloadToChosenFolderAsync(rows, rows.Count == 1 ? $"Save \"{rows[0].Name}\" to" : $"Save {rows.Count:N0} items to");
     }
 
     /// <summary>Uploads files and folders picked here into the one selected folder, as the menu's

@@ -513,11 +513,19 @@ public partial class MainWindow
 		if (ShareSidebar.SelectedItem is not SidebarRow { } share || share.IsRoot) return;
 		if (!ReferenceEquals(share.Owner, _active)) await SwitchToAsync(share.Owner);
 
+		// The share is downloaded as one folder row built from the sidebar entry.
+		await DownloadToChosenFolderAsync([new ListRow { Name = share.Label, RemotePath = share.RemotePath, IsDirectory = true }],
+			$"Save \"{share.Label}\" to");
+	}
+
+	/// <summary>Asks where to save, then downloads the rows there; the peer is told a location is being chosen.</summary>
+	private async Task DownloadToChosenFolderAsync(List<ListRow> rows, string title)
+	{
 		var preparing = new Preparing(_active?.Api, true);
 		preparing.Say("location");
 		var dialog = new OpenFolderDialog
 		{
-			Title = $"Save \"{share.Label}\" to",
+			Title = title,
 		};
 		if (Directory.Exists(_config.LastDestination)) dialog.InitialDirectory = _config.LastDestination;
 
@@ -530,8 +538,7 @@ public partial class MainWindow
 
 		_config.LastDestination = dialog.FolderName;
 		_config.Save();
-		// The share is downloaded as one folder row built from the sidebar entry.
-		await DownloadToAsync([new ListRow { Name = share.Label, RemotePath = share.RemotePath, IsDirectory = true }], dialog.FolderName, null, 1, preparing);
+		await DownloadToAsync(rows, dialog.FolderName, null, 1, preparing);
 	}
 
 	// ─────────────────────────────── file list ───────────────────────────────

@@ -273,11 +273,13 @@ public partial class MainWindow : Window
         if (!IsOverListRow(e)) SessionList.UnselectAll();
     }
 
-    private void OnSessionRightDown(object sender, MouseButtonEventArgs e)
+    private void OnSessionRightDown(object sender, MouseButtonEventArgs e) => SelectRowUnder(SessionList, e);
+
+    /// <summary>The row right-clicked becomes the selection, so what follows acts on it.</summary>
+    private static void SelectRowUnder(System.Windows.Controls.Primitives.Selector list, MouseButtonEventArgs e)
     {
-        // The menu acts on the row right-clicked.
         if (WpfHelpers.FindListBoxItem(e.OriginalSource as DependencyObject) is { } item)
-            SessionList.SelectedItem = item.DataContext;
+            list.SelectedItem = item.DataContext;
         e.Handled = true;
     }
 
@@ -525,12 +527,7 @@ public partial class MainWindow : Window
         if (!IsOverListRow(e)) FolderRuleList.UnselectAll();
     }
 
-    private void OnFolderRuleRightDown(object sender, MouseButtonEventArgs e)
-    {
-        if (WpfHelpers.FindListBoxItem(e.OriginalSource as DependencyObject) is { } item)
-            FolderRuleList.SelectedItem = item.DataContext;
-        e.Handled = true;
-    }
+    private void OnFolderRuleRightDown(object sender, MouseButtonEventArgs e) => SelectRowUnder(FolderRuleList, e);
 
     private void OnFolderRuleSelected(object sender, SelectionChangedEventArgs e)
     {

@@ -1190,8 +1190,6 @@ public sealed class ShareServer
         });
     }
 
-    private static void CopyTree(string source, string destination) => LocalFs.CopyTree(source, destination);
-
     /// <summary>
     /// Asks an outside service what IPv4 address this host actually has, for the share URL to point at. The bind address is
     /// the wildcard, so it says nothing about what the network around it is doing.

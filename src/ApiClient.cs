@@ -163,8 +163,15 @@ public sealed class ApiClient : IFileSource, IDisposable
         }
         // The throw happens before assignment, so a refused request leaves any earlier Grant in
         // place. A non-2xx status throws HttpRequestException above instead.
-        Grant = returned?.ToGrant() ?? throw new InvalidOperationException("The other PC did not accept the request"
-            + (returned?.Reason is { } why ? $" ({why})." : "."));
+        Grant = returned?.ToGrant() ?? throw new InvalidOperationException(returned?.Reason switch
+        {
+            "declined" => "The other PC's user said no to the request. Ask them to accept it, then try again.",
+            "kicked" => "The other PC turned this PC away until FastShare restarts there. Ask its user to let you in.",
+            "busy" => "Someone else is asking to connect to the other PC right now. Try again in a minute.",
+            "code-changed" => "That code is out of date or misses its last part. Ask for the current code.",
+            "blocked" => "The other PC has blocked this PC. Its user can unblock it on the Connections tab.",
+            _ => "The other PC did not accept the request.",
+        });
         // Every guarded route wants the grant's token.
         _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Grant.Token);
         return Grant;

@@ -31,7 +31,10 @@ public partial class ConnectDialog : Window
                 if (_cancel.IsCancellationRequested) { DialogResult = false; return; }
                 Diagnostics.Log("connect", $"connecting to {name} failed", e);
                 Progress.Visibility = Visibility.Collapsed;
-                MessageText.Text = e.Message;
+                // Not cancelled here: the first ping ran out of time.
+                MessageText.Text = e is OperationCanceledException
+                    ? $"{name} did not answer: check the code and that it is sharing."
+                    : e.Message;
                 MessageText.Visibility = Visibility.Visible;
                 CancelButton.Content = "Close";
             }

@@ -2,7 +2,8 @@ namespace FastShare;
 
 /// <summary>
 /// Finding sharing PCs on this network over UDP. A search asks on a sharing port; each PC
-/// sharing on that port answers with its current code and its name, from its LAN address.
+/// sharing on that port, but this one, answers with its current code and its name, from its
+/// LAN address.
 /// </summary>
 public static class LanDiscovery
 {
@@ -58,7 +59,8 @@ public static class LanDiscovery
                 try { asked = await udp.ReceiveAsync(); }
                 catch (ObjectDisposedException) { return; }
                 catch (SocketException) { continue; }
-                if (Encoding.UTF8.GetString(asked.Buffer) != Question || code() is not { } current)
+                // This PC asking from one of its own LAN addresses is not answered, so it does not find itself.
+                if (Encoding.UTF8.GetString(asked.Buffer) != Question || code() is not { } current || IsOwn(asked.RemoteEndPoint.Address))
                     continue;
                 try { await udp.SendAsync(Encoding.UTF8.GetBytes($"{Answer}\n{current}\n{name()}"), asked.RemoteEndPoint); }
                 catch (ObjectDisposedException) { return; }
@@ -67,6 +69,11 @@ public static class LanDiscovery
         });
         return udp;
     }
+
+    /// <summary>One of this PC's own network addresses other than loopback.</summary>
+    private static bool IsOwn(IPAddress address) =>
+        !IPAddress.IsLoopback(address) && System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+            .Any(n => n.GetIPProperties().UnicastAddresses.Any(u => u.Address.Equals(address)));
 
     /// <summary>Asks once on the port and gathers the answers that arrive within the timeout.</summary>
     private static async Task<List<Found>> AskAsync(int port, TimeSpan timeout)

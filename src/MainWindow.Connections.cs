@@ -192,10 +192,8 @@ public partial class MainWindow
         _lanLooking = true;
         try
         {
-            // This PC answers too; it is not listed.
-            var found = (await LanDiscovery.ScanAsync(TimeSpan.FromSeconds(1)))
-                .Where(f => !string.Equals(f.Code, _server.Code, StringComparison.OrdinalIgnoreCase))
-                .ToList();
+            // This PC does not answer its own search, so another PC with the same code is listed.
+            var found = await LanDiscovery.ScanAsync(TimeSpan.FromSeconds(1));
             // Replaced only when something changed, so a selection is not lost every few seconds.
             if (LanList.ItemsSource is not List<LanDiscovery.Found> shown || !shown.SequenceEqual(found))
             {

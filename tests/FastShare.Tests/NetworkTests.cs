@@ -27,4 +27,19 @@ public class NetworkTests
         Assert.Equal([("127.0.0.1", port)], await LanDiscovery.FindAllAsync(part, "K7M2", port, TimeSpan.FromMilliseconds(500)));
         Assert.Empty(await LanDiscovery.FindAllAsync(part, "Q9Z3", port, TimeSpan.FromMilliseconds(500)));
     }
+
+    [Fact]
+    public async Task AResponderLeavesAQuestionFromThisPCsOwnLanAddressUnanswered()
+    {
+        var own = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
+            .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        if (own is null) return;
+        int port = Loopback.FreePort();
+        using var responder = LanDiscovery.StartResponder(() => ShortCode.Build("127.0.0.1", port), () => "Desk");
+        using var asker = new UdpClient(new IPEndPoint(own, 0));
+        await asker.SendAsync("FastShare?"u8.ToArray(), new IPEndPoint(IPAddress.Loopback, port));
+        using var wait = new CancellationTokenSource(500);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => asker.ReceiveAsync(wait.Token).AsTask());
+    }
 }

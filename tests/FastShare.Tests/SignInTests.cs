@@ -46,7 +46,7 @@ public class SignInTests
     {
         await using var host = await Loopback.StartAsync();
         var store = host.Server.Sessions;
-        Assert.Contains("declined", await RefusedAsync(host, ask => store.Deny(ask.RequestId, false)));
+        Assert.Contains("said no", await RefusedAsync(host, ask => store.Deny(ask.RequestId, false)));
     }
 
     [Fact]
@@ -54,7 +54,7 @@ public class SignInTests
     {
         await using var host = await Loopback.StartAsync();
         host.Server.Sessions.IsBlocked = id => id == "peer-b";
-        Assert.Contains("blocked", await RefusedAsync(host));
+        Assert.Contains("has blocked this PC", await RefusedAsync(host));
     }
 
     [Fact]

@@ -336,7 +336,20 @@ public partial class MainWindow
     {
         if (connection.Kind == ConnectionKind.Local)
         {
-            var failures = new ShareSet(_config.Folders, null).TryResolve(target, out string destination)
+            bool found = new ShareSet(_config.Folders, null).TryResolve(target, out string destination);
+            // Asked as a paste asks: Cancel sends nothing, No leaves what is there as it is.
+            string NameOf(string path) => Path.GetFileName(Path.TrimEndingDirectorySeparator(path));
+            var clashing = found ? chosen.Where(c => Path.Exists(Path.Combine(destination, NameOf(c)))).ToList() : [];
+            if (clashing.Count > 0)
+                switch (AskOverwrite(clashing.Select(NameOf).ToList(), "in that folder", "copy"))
+                {
+                    case MessageBoxResult.Cancel:
+                        return;
+                    case MessageBoxResult.No:
+                        chosen = chosen.Except(clashing).ToList();
+                        break;
+                }
+            var failures = found
                 ? await Task.Run(() => LocalFs.TransplantEach([.. chosen], destination, move: false))
                 : [target + ": not found"];
             foreach (var failure in failures) ActivityLog.Error(failure);

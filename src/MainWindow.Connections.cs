@@ -257,12 +257,24 @@ public partial class MainWindow
         if (_active is not null) _active.CurrentPath = _currentPath;
         _active = connection;
         _source = connection.Source;
-        _history.Clear();
-        _forward.Clear();
+        // Emptied first, so a listing that fails leaves none of the previous connection's rows.
+        ClearView();
         PingText.Text = connection.LastPingMs > 0 ? $"{connection.LastPingMs:0} ms" : "";
         Tabs.SelectedItem = BrowseTab;
         await NavigateAsync(connection.CurrentPath, false);
         UpdateConnectionSummary();
+    }
+
+    /// <summary>Empties the Browse view: the top level, no history, no rows.</summary>
+    private void ClearView()
+    {
+        _currentPath = "";
+        _history.Clear();
+        _forward.Clear();
+        _rows = [];
+        ApplySort();
+        UpdateEmptyHint();
+        RebuildCrumbs();
     }
 
     /// <summary>Closes one connection: its watch stops and the host is told we left. Closed by hand
@@ -294,13 +306,7 @@ public partial class MainWindow
         {
             _active = null;
             _source = null;
-            _currentPath = "";
-            _history.Clear();
-            _forward.Clear();
-            _rows = [];
-            ApplySort();
-            UpdateEmptyHint();
-            RebuildCrumbs();
+            ClearView();
             PingText.Text = "";
         }
 

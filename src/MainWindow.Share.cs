@@ -223,6 +223,9 @@ public partial class MainWindow : Window
         _config.Save();
         _server.UpdateShares(_config.Folders, _config.FolderRules);
         RefreshShares();
+        // This PC's own shares, when open, follow as a peer's follow its pings.
+        if (_connections.FirstOrDefault(c => c.Kind == ConnectionKind.Local) is { } local)
+            _ = ApplyShareListAsync(local, [.. new ShareSet(_config.Folders, null).Names]);
     }
 
     private void RefreshShares()

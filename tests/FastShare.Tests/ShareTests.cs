@@ -17,7 +17,7 @@ public class ShareTests
         using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             api.ConnectAsync("peer-b", "B", "B", deadline.Token, codeSecret: "K7M2"));
-        Assert.Contains("code-changed", refused.Message);
+        Assert.Contains("code is out of date", refused.Message);
         using var signedIn = await host.SignInAsync();
     }
 

@@ -54,6 +54,7 @@ namespace FastShare
             // The start announcement has to go out before any file is sent; the finally below
             // always sends the matching end announcement with the outcome.
             await api.AnnounceAsync(false, sendBytes, sendFiles, true, ct, srcDrive, null);
+            TellWaiting(Lane, Lane.Current?.With, again: true);
 
             // Stays "failed" unless the upload finishes or is cancelled, so any other exception is
             // reported as a failure.
@@ -63,7 +64,8 @@ namespace FastShare
                 try
                 {
                     await uploader.RunAsync(target, sending, ct);
-                    if (_config.CheckFiles)
+                    // The host hashes only for a grant that allows download.
+                    if (_config.CheckFiles && Lane.Current?.With?.Granted?.Download == true)
                     {
                         // Only files the uploader reports as written are checked, compared without
                         // regard to case; empty folders have no content to check.

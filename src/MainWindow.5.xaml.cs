@@ -137,5 +137,7 @@ public partial class MainWindow : Window
         /// <summary>Which remote cancelled the transfer.</summary>
         public string? CancelledBy;
         public string? PendingId;
+        /// <summary>The place each connection's host was last told it has waiting, where above 0.</summary>
+        public Dictionary<Connection, int> Told { get; } = [];
     }
 }

@@ -23,12 +23,14 @@ public partial class MainWindow : Window
         CancellationToken ct)
     {
         TransferText.Text = "Building file list…";
-        var (listed, emptyFolders) = await BuildDownloadPlanAsync(source, selected, destination, ct);
+        var (listed, emptyFolders) = await BuildDownloadPlanAsync(source, selected, destination, downloader.Stats, ct);
         var plan = await ResolveCollisionsAsync(listed, wasThere, () => prep.Say("overwrite"));
-        // A null plan means collision handling was declined; an empty plan with nothing listed and
-        // no empty folders also ends the run as a cancellation.
-        if (plan == null || plan.Count == 0 && emptyFolders.Count == 0 && listed.Count == 0)
+        // A null plan means collision handling was declined; an empty plan with nothing listed, no
+        // empty folders and no chosen item gone also ends the run as a cancellation.
+        if (plan == null || plan.Count == 0 && emptyFolders.Count == 0 && listed.Count == 0 && downloader.Stats.Errors.Count == 0)
             throw new OperationCanceledException();
+        // Every chosen item is gone: the run ends with their failures.
+        if (listed.Count == 0 && emptyFolders.Count == 0) return;
 
         var folders = plan.Select(p => Path.GetDirectoryName(p.Local) ?? "")
             .Concat(emptyFolders)
@@ -120,6 +122,7 @@ public partial class MainWindow : Window
         await prep.StartedAsync();
         if (api != null)
             await api.AnnounceAsync(true, totalBytes, plan.Count, true, ct, destDrive, null);
+        TellWaiting(Lane, Lane.Current?.With, again: true);
 
         // Starts as "failed" so any exception other than cancellation reaches the peer with that
         // outcome.

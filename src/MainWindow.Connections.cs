@@ -370,7 +370,7 @@ public partial class MainWindow
     private async Task RefreshPeerWritesAsync(Connection connection)
     {
         if (connection.Peer is not { } tunnel) return;
-        var api = connection.WriteApi ?? new ApiClient(new ConnectionInfo("tunnel", 0, "", "", tunnel.Username), tunnel.CreateTransport());
+        var api = connection.WriteApi ?? TunnelClient(tunnel);
         Permissions? granted = null;
         try
         {
@@ -397,6 +397,10 @@ public partial class MainWindow
             HighlightCurrentShare();
         }
     }
+
+    /// <summary>A client of their own server, reached through the tunnel they opened to us.</summary>
+    private static ApiClient TunnelClient(PeerTunnel tunnel) =>
+        new(new ConnectionInfo("tunnel", 0, "", "", tunnel.Username), tunnel.CreateTransport());
 
     /// <summary>They cancelled what runs with them; the lanes say who stopped it.</summary>
     private void CancelledByThem(Connection connection)

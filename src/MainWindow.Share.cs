@@ -208,6 +208,8 @@ public partial class MainWindow : Window
             if (!_config.Folders.Contains(folder, StringComparer.OrdinalIgnoreCase))
                 _config.Folders.Add(folder);
         ApplyShares();
+        // Kept excluded: the new folders join Defender's exclusions.
+        if (_config.KeepDefenderExcluded) _ = ExcludeFromDefenderAsync(true);
     }
 
     private void OnRemoveFolderClick(object sender, RoutedEventArgs e)

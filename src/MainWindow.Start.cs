@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         _server.SpeedTestReported += OnSpeedTestReported;
         ActivityLog.Appended += OnActivityAppended;
         ActivityLog.FileCompleted += OnFileCompleted;
-        Diagnostics.Written += line => { if (_config.DevMode) _diagQueue.Enqueue(line); };
+        Diagnostics.Written += line => { if (_config.DevMode) _diagQueue.Enqueue(line.TrimEnd('\r', '\n')); };
 
         BuildConnectionsTab();
         BuildBrowseView();

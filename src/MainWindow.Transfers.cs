@@ -111,15 +111,29 @@ public partial class MainWindow : Window
             SetPosition(lane.Queue[i], lane.Current != null ? i + 1 : 0);
         if (lane.Current != null)
             SetPosition(lane.Current, 0);
+        foreach (var with in lane.Queue.Select(j => j.With).Concat(lane.Told.Keys).OfType<Connection>().Distinct().ToList())
+            TellWaiting(lane, with);
         RefreshQueue();
     }
 
-    /// <summary>Tells the peer and the job's waiting row of a new place; nothing when it did not change.</summary>
+    /// <summary>Tells a connection's host the lowest place it has waiting in the lane, 0 for none: the
+    /// host keeps one place a peer and direction. Nothing when that is what it was told, unless a job
+    /// of it has just started (<paramref name="again"/>), which takes that place on the host.</summary>
+    private void TellWaiting(TransferLane lane, Connection? with, bool again = false)
+    {
+        if (with is null) return;
+        int lowest = lane.Queue.Where(j => j.With == with).Select(j => j.AnnouncedPosition).DefaultIfEmpty(0).Min();
+        if (again ? lowest == 0 : lane.Told.GetValueOrDefault(with) == lowest) return;
+        if (lowest > 0) lane.Told[with] = lowest;
+        else lane.Told.Remove(with);
+        _ = with.Api?.AnnounceQueuedAsync(lane.Direction == TransferDirection.Download, lowest);
+    }
+
+    /// <summary>Gives the job's waiting row a new place; nothing when it did not change.</summary>
     private void SetPosition(QueuedJob job, int position)
     {
         if (job.AnnouncedPosition == position) return;
         job.AnnouncedPosition = position;
-        _ = job.With?.Api?.AnnounceQueuedAsync(job.Direction == TransferDirection.Download, position);
         if (position > 0)
         {
             job.WaitingRow ??= AddTransferRow(new HistoryEntry
@@ -240,6 +254,8 @@ public partial class MainWindow : Window
         prep.Say("listing");
 
         var peerName = PeerNameOf(connection);
+        // A share-back link is checked through their tunnel whenever its grant allows download.
+        using var tunnelChecker = connection.Peer is { } tunnel && connection.Granted?.Download == true ? TunnelClient(tunnel) : null;
         var downloader = new Downloader(connection.Source) { CurrentRate = () => _downMeter.BytesPerSecond };
         var wasThere = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var weCreated = new List<string>();
@@ -248,7 +264,7 @@ public partial class MainWindow : Window
         _batch = new BatchInfo { From = peerName, To = "you" };
         await RunTransferAsync(TransferDirection.Download, downloader.Stats,
             ct => DownloadPlanAsync(ParentOfRemote(selected[0]), selected, destination, peerName, AskForSpace(connection, true),
-                connection.Api, connection.Writer, prep, wasThere, weCreated, downloader, ct),
+                connection.Api, connection.Api ?? tunnelChecker, prep, wasThere, weCreated, downloader, ct),
             "Received",
             next => { DownloadFrom(connectionId, selected, destination, pendingId, next); return Task.CompletedTask; },
             attempt);
@@ -260,10 +276,11 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The files under the selection, each with its place under the destination, and the folders
-    /// that hold none. <paramref name="source"/> is the remote folder the selection was made in.
+    /// that hold none; a chosen item that is gone is a failure in <paramref name="stats"/>.
+    /// <paramref name="source"/> is the remote folder the selection was made in.
     /// </summary>
     private async Task<(List<PlanItem> Listed, List<string> EmptyFolders)> BuildDownloadPlanAsync(
-        string source, IReadOnlyList<string> selected, string destination, CancellationToken ct)
+        string source, IReadOnlyList<string> selected, string destination, TransferStats stats, CancellationToken ct)
     {
         var connection = _connections.First(c => c.Id == Lane.ConnectionId);
         var files = connection.Source;
@@ -276,8 +293,12 @@ public partial class MainWindow : Window
         var emptyFolders = new List<string>();
         foreach (var path in selected)
         {
-            // Gone since it was chosen.
-            if (!here.TryGetValue(path, out var entry)) continue;
+            // Gone since it was chosen: failed, as a file that vanishes during the transfer is.
+            if (!here.TryGetValue(path, out var entry))
+            {
+                stats.Fail(path, new HttpRequestException(null, null, HttpStatusCode.NotFound));
+                continue;
+            }
             if (!entry.IsDirectory)
             {
                 listed.Add(new PlanItem(path, Local(path), entry.Size, entry.ModifiedUnixMs));

@@ -19,7 +19,8 @@ public static class Verify
     }
 
     /// <summary>Hashes each local file and asks the peer for its copy's hash, at most 1000 paths a
-    /// request. Returns the remote paths whose hashes differ or could not be had.</summary>
+    /// request. Returns the remote paths whose hashes differ or could not be had; a file the host
+    /// will not hash is not among them.</summary>
     public static async Task<List<string>> CompareAsync(ApiClient api, List<(string Remote, string Local)> files,
         Action<int, int> progress, CancellationToken ct)
     {
@@ -30,12 +31,16 @@ public static class Verify
             var theirs = await api.HashAsync(batch.Select(f => f.Remote).ToList(), ct);
             foreach (var (remote, local) in batch)
             {
-                string ours;
-                try { ours = await HashAsync(local, ct); }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ours = ""; }
-                if (ours.Length == 0 || !theirs.TryGetValue(remote, out var hash)
-                    || !string.Equals(ours, hash, StringComparison.OrdinalIgnoreCase))
-                    mismatches.Add(remote);
+                // An empty hash is a file the host will not hash (a folder rule keeps it from
+                // download): it is left unchecked.
+                if (!theirs.TryGetValue(remote, out var hash) || hash.Length > 0)
+                {
+                    string ours;
+                    try { ours = await HashAsync(local, ct); }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ours = ""; }
+                    if (ours.Length == 0 || !string.Equals(ours, hash, StringComparison.OrdinalIgnoreCase))
+                        mismatches.Add(remote);
+                }
                 progress(++done, files.Count);
             }
         }

@@ -125,6 +125,11 @@ public class BrowseTests
         Assert.Empty(await Verify.CompareAsync(api, [(remote, copy)], (_, _) => { }, None));
         File.WriteAllText(copy, "other bytes");
         Assert.Equal([remote], await Verify.CompareAsync(api, [(remote, copy)], (_, _) => { }, None));
+
+        // A file a folder rule keeps from download is not hashed, and so left unchecked.
+        string kept = Path.GetDirectoryName(host.Put("kept/b.txt"))!;
+        host.Server.UpdateShares(host.Config.Folders, [new FolderRule { Path = kept, Download = false }]);
+        Assert.Empty(await Verify.CompareAsync(api, [(host.ShareName + "/kept/b.txt", copy)], (_, _) => { }, None));
     }
 
     [Fact]

@@ -6,7 +6,7 @@ namespace FastShare;
 /// </summary>
 public static class ActivityLog
 {
-    private static readonly object Gate = new();
+    private static readonly Lock Gate = new();
     private static readonly HashSet<string> DownFolders = new(StringComparer.OrdinalIgnoreCase);
     private static readonly HashSet<string> UpFolders = new(StringComparer.OrdinalIgnoreCase);
 

@@ -5,7 +5,7 @@ namespace FastShare;
 /// </summary>
 public sealed class AppConfig
 {
-    private static readonly object SaveGate = new();
+    private static readonly Lock SaveGate = new();
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
     /// <summary>The per-user folder holding the settings, the log, the diagnostics and the certificate.</summary>

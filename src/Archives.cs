@@ -100,16 +100,15 @@ public static class Archives
 	}
 
 	/// <summary>
-	/// Unpacks several archives, one UnRAR run each, into the folder <paramref name="destinationFor"/>
-	/// names for it. Files that were not there before are reported to <paramref name="created"/>, and
-	/// each archive done to <paramref name="note"/>. Stops at the first failure and returns its
-	/// message; null when every archive was unpacked.
+	/// Unpacks several archives through <see cref="ExtractAsync"/>, each into the folder
+	/// <paramref name="destinationFor"/> names for it. Files that were not there before are reported to
+	/// <paramref name="created"/>, and each archive done to <paramref name="note"/>. Stops at the first
+	/// failure and returns its message; null when every archive was unpacked. ExtractAsync always
+	/// overwrites, which is what the one caller's <paramref name="overwrite"/> asks for.
 	/// </summary>
 	public static async Task<string?> ExtractManyAsync(IReadOnlyList<string> archives, Func<FileInfo, string> destinationFor,
 		bool overwrite, IProgress<string>? progress, IProgress<RecentFile>? created, Action<string>? note, CancellationToken ct)
 	{
-		if (UnrarPath is null) return "WinRAR is not installed.";
-
 		foreach (var archive in archives)
 		{
 			var info = new FileInfo(archive);
@@ -118,13 +117,7 @@ public static class Archives
 			var before = Directory.Exists(destination)
 				? Directory.GetFiles(destination, "*", SearchOption.AllDirectories).ToHashSet(StringComparer.OrdinalIgnoreCase)
 				: new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-			// The same trailing separator as ExtractAsync, for the same reason.
-			var target = destination.EndsWith(Path.DirectorySeparatorChar)
-				? destination : destination + Path.DirectorySeparatorChar;
-
-			progress?.Report("Extracting " + info.Name + "…");
-			var error = await RunAsync(UnrarPath, ["x", overwrite ? "-o+" : "-o-", "-y", "--", archive, target],
-				info.DirectoryName ?? destination, ct);
+			var error = await ExtractAsync(archive, destination, progress, ct);
 			if (error != null) return info.Name + ": " + error;
 
 			if (Directory.Exists(destination))

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Buffers.Binary;
 using Microsoft.Win32.SafeHandles;
 

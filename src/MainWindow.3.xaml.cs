@@ -184,7 +184,6 @@ public partial class MainWindow : Window
         _pingTimer?.Stop();
         _lanTimer?.Stop();
         _updateTimer?.Stop();
-        _devTimer?.Stop();
         StopLanResponder();
         CancelAll();
         foreach (var connection in _connections.ToList())

@@ -105,10 +105,7 @@ public partial class MainWindow : Window
         ShowShareBusy(null);
     }
 
-    /// <summary>
-    /// Ends every session with "shutdown" first, while the server still answers their watch, so
-    /// viewers hear that sharing stopped; then stops the server.
-    /// </summary>
+    /// <summary>Stops answering LAN searches, then stops the server, which ends every session first.</summary>
     private async Task StopSharingAsync()
     {
         ShowShareBusy("Stopping…");

@@ -1,7 +1,3 @@
-// The window's fields are declared without annotations and filled as it runs, and SessionStore's
-// hooks answer null for "none".
-#nullable disable warnings
-
 namespace FastShare;
 
 public partial class MainWindow : Window

@@ -10,7 +10,7 @@ namespace FastShare;
 /// </summary>
 public sealed class PeerTunnel : IFileSource
 {
-    private readonly object _gate = new();
+    private readonly Lock _gate = new();
     private readonly Queue<Slot> _idle = new();
     private readonly HashSet<Slot> _all = new();
     private readonly Action _added;

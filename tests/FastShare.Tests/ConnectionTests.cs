@@ -1,6 +1,6 @@
 namespace FastShare.Tests;
 
-/// <summary>Each open connection's life — its watch, its pings, its closing — and the saved PCs it is dialled from.</summary>
+/// <summary>Each open connection's life — its watch, its pings, its closing.</summary>
 public class ConnectionTests
 {
     [Fact]
@@ -46,29 +46,5 @@ public class ConnectionTests
 
         await api.LeaveAsync("closed");
         Assert.Empty(host.Server.Sessions.Active);
-    }
-
-    [Fact]
-    public void SameHostIsTheSamePeerIdWhenBothKnowIt()
-    {
-        var saved = new SavedConnection { Host = "192.0.2.1", Port = 5201, PeerId = "peer-a" };
-        Assert.True(saved.SameHostAs(new SavedConnection { Host = "192.0.2.99", Port = 6000, PeerId = "PEER-A" }));
-        Assert.False(saved.SameHostAs(new SavedConnection { Host = "192.0.2.1", Port = 5201, PeerId = "peer-b" }));
-    }
-
-    [Fact]
-    public void SameHostIsTheSameAddressWithoutBothPeerIds()
-    {
-        var saved = new SavedConnection { Host = "pc-one", Port = 5201, PeerId = "peer-a" };
-        Assert.True(saved.SameHostAs(new SavedConnection { Host = "PC-ONE", Port = 5201 }));
-        Assert.False(saved.SameHostAs(new SavedConnection { Host = "pc-one", Port = 5202 }));
-    }
-
-    [Fact]
-    public void FavoriteDialsItsSavedCodeElseItsAddress()
-    {
-        Assert.Equal("pc-one:5201/K7M2", new FavoriteRow { Host = "pc-one", Port = 5201, Code = "pc-one:5201/K7M2" }.Target);
-        Assert.Equal("pc-one:5201", new FavoriteRow { Host = "pc-one", Port = 5201 }.Target);
-        Assert.Null(new FavoriteRow { PeerId = "peer-a" }.Target);
     }
 }

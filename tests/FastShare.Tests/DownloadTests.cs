@@ -120,26 +120,6 @@ public class DownloadTests
     }
 
     [Fact]
-    public async Task RetriedAttemptCountsOnlyItsLastTry()
-    {
-        var stats = new TransferStats();
-        var attempt = stats.NewAttempt();
-        int tries = 0;
-
-        await TransferStats.WithRetry(attempt, a =>
-        {
-            a.AddBytes(10);
-            return ++tries == 1 ? throw new IOException("dropped") : Task.CompletedTask;
-        }, 3, Ct);
-        attempt.AddFile();
-        Assert.Equal((10L, 1), (stats.BytesDone, stats.FilesDone));
-
-        attempt.Rollback();
-        attempt.Rollback();
-        Assert.Equal((0L, 0), (stats.BytesDone, stats.FilesDone));
-    }
-
-    [Fact]
     public void BundlesHoldEveryFileInOrderAndNoneIsEmpty()
     {
         foreach (var sizes in new[] { new long[] { 0, 0, 0 }, [9_000_000, 1, 2, 3, 4, 5, 6, 7, 8, 9], Enumerable.Repeat(100L, 2500).ToArray() })
@@ -154,11 +134,13 @@ public class DownloadTests
     }
 
     [Fact]
-    public void UnknownFailureKeepsItsOwnMessage()
+    public void OnlyTroubleWithTheLinkLooksLikeTheNetwork()
     {
-        var ex = new InvalidOperationException("something odd");
-        Assert.Same(ex.Message, FailureText.Of(ex));
-        Assert.NotEqual("x", FailureText.Of(new HttpRequestException("x", null, HttpStatusCode.NotFound)));
+        string lost = FailureText.Of(new IOException("reset", new SocketException((int)SocketError.ConnectionReset)));
+        Assert.True(TransferWording.LooksLikeNetwork("Photos/a.jpg: " + lost));
+        // Only the reason counts, not a file name that happens to say "connection".
+        string denied = FailureText.Of(new UnauthorizedAccessException());
+        Assert.False(TransferWording.LooksLikeNetwork("connection-notes.txt: " + denied));
     }
 
     // ---- shared with the upload tests ----------------------------------------

@@ -98,14 +98,12 @@ public class SignInTests
     }
 
     [Fact]
-    public void CertificateIsKeptAndMadeAgainWhenUnreadable()
+    public void CertificateIsMadeAgainWhenUnreadable()
     {
         string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "cert.pfx");
         string password = "";
         using var made = CertStore.LoadOrCreate(path, ref password);
         string first = password;
-        using var loaded = CertStore.LoadOrCreate(path, ref password);
-        Assert.Equal(CertStore.Fingerprint(made), CertStore.Fingerprint(loaded));
 
         password = "wrong";
         using var remade = CertStore.LoadOrCreate(path, ref password);

@@ -222,7 +222,7 @@ public sealed class ApiClient : IFileSource, IDisposable
             // A host without the "space-ask" capability yields null, the same as one that fails or
             // times out.
             if (!(await EnsureCapsAsync(cts.Token)).Contains("space-ask")) return null;
-            using var response = await _http.PostAsync(_base + "/api/resume/ask?kind=space&what=" + Uri.EscapeDataString(what), null);
+            using var response = await _http.PostAsync(_base + "/api/resume/ask?kind=space&what=" + Uri.EscapeDataString(what), null, cts.Token);
             response.EnsureSuccessStatusCode();
             using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             return doc.RootElement.GetProperty("id").GetString();
@@ -259,7 +259,7 @@ public sealed class ApiClient : IFileSource, IDisposable
             // for nothing.
             if (!(await EnsureCapsAsync(dead.Token)).Contains("resume")) return ResumeAnswer.NotSupported;
 
-            using var resp = await _http.PostAsync(_base + "/api/resume/ask?what=" + Uri.EscapeDataString(what), null);
+            using var resp = await _http.PostAsync(_base + "/api/resume/ask?what=" + Uri.EscapeDataString(what), null, dead.Token);
             resp.EnsureSuccessStatusCode();
             var body = await resp.Content.ReadAsStringAsync();
             using var doc = JsonDocument.Parse(body);
@@ -580,8 +580,8 @@ public sealed class ApiClient : IFileSource, IDisposable
             }
             catch { }
             // Reached for an unreadable body, a missing "failures" property or an empty list; the
-            // verb is suffixed directly, so "delete" gives "deleted".
-            return "Some items could not be " + verb + "d.";
+            // verb is suffixed directly, so "delete" gives "deleted", and "copy" gives "copied".
+            return "Some items could not be " + (verb == "copy" ? "copied" : verb + "d") + ".";
         }
         return response.IsSuccessStatusCode ? null : Describe(response.StatusCode, verb);
     }

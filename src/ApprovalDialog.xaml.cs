@@ -17,8 +17,9 @@ public partial class ApprovalDialog
 	/// <summary>Whether the person switched on "accept future connections from this computer".</summary>
 	public bool AutoApprove => AutoApproveBox.IsChecked == true;
 
-	/// <summary>Whether to tick it up front — when the computer being asked is one already remembered.</summary>
-	public bool AutoApproveSuggested { set => AutoApproveBox.IsChecked = value; }
+	/// <summary>Whether to tick it up front — when the computer being asked is one already remembered.
+	/// A box disabled for an unproven computer stays unticked.</summary>
+	public bool AutoApproveSuggested { set => AutoApproveBox.IsChecked = value && AutoApproveBox.IsEnabled; }
 
 	/// <summary>
 	/// One entry per offered folder, in the order of pending.AvailableShares. The folder checkboxes

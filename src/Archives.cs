@@ -145,6 +145,8 @@ public static class Archives
 		{
 			using var process = Process.Start(psi);
 			if (process is null) return "Could not start WinRAR.";
+			// A cancel stops WinRAR too, so nothing is written after the user is told it was cancelled.
+			using var stop = ct.Register(() => { try { process.Kill(true); } catch { } });
 
 			// Both streams drained — WinRAR is chatty enough that leaving stdout unread can stall it.
 			var stderrRead = process.StandardError.ReadToEndAsync(ct);

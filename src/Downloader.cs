@@ -289,7 +289,7 @@ public sealed class Downloader
                 // The part file takes the full size at once. ReadResumable later rejects any part
                 // file whose length differs from the plan's size.
                 if (done.Count == 0) RandomAccess.SetLength(handle, total);   // one sparse preallocation
-                await Parallel.ForEachAsync(chunks.Where(c => !done.Contains(c.Index)),
+                await Parallel.ForEachAsync(chunks.Where(c => !done.Contains(c.Index)).ToList(),
                     new ParallelOptions { MaxDegreeOfParallelism = MaxChunksInFlight, CancellationToken = ct },
                     async (chunk, token) =>
                     {
@@ -316,11 +316,14 @@ public sealed class Downloader
         }
         catch (OperationCanceledException)
         {
-            // A cancel deletes the part file and the note as well, so the next run fetches this
-            // file from the start.
+            // A cancel keeps the chunks already in place, as a failure does, so the next run
+            // fetches only the rest.
             foreach (var attempt in attempts) attempt.Rollback();   // the cancelled run's bytes leave the stats (D4-H2)
-            BundleIo.TryDelete(part);
-            BundleIo.TryDelete(notePath);
+            lock (noteLock)
+            {
+                if (item.ModifiedUnixMs > 0 && done.Count > 0) WriteNote(notePath, item, done);
+                else { BundleIo.TryDelete(part); BundleIo.TryDelete(notePath); }
+            }
             throw;
         }
         catch

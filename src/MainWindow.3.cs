@@ -139,7 +139,7 @@ public partial class MainWindow : Window
                 // The one-millisecond floor keeps the average rate finite when a transfer
                 // completes instantly.
                 var seconds = Math.Max(clock.Elapsed.TotalSeconds, 0.001);
-                var summary = $"{verb} {stats.FilesDone:N0} files, {Format.Bytes(bytes)} in {clock.Elapsed:mm\\:ss} "
+                var summary = $"{verb} {stats.FilesDone:N0} files, {Format.Bytes(bytes)} in {Format.Duration(clock.Elapsed.TotalSeconds)} "
                     + $"(average {Format.Rate(bytes / seconds)})";
                 TransferText.Text = summary;
                 NotifyIfAway((stats.Errors.Count > 0 ? "Transfer finished with problems" : "Transfer finished", summary));

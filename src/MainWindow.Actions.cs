@@ -458,6 +458,8 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task StartTunnelHostAsync()
     {
+        // Yielded first, so a failure clears the cached task only after ??= has stored it.
+        await Task.Yield();
         var host = ShareServer.ForTunnel(_server.Sessions,
                                          () => new ShareSet(_config.Folders, _config.FolderRules));
 

@@ -36,11 +36,12 @@ public partial class MainWindow
 		try
 		{
 			var path = _currentPath;
-			var entries = await _source.ListAsync(path);
-			// Capture the path before awaiting. If the user moved elsewhere while the listing was
-			// in flight, the stale result is dropped rather than overwriting the new folder's
-			// rows.
-			if (path != _currentPath) return;   // navigated away while listing
+			var source = _source;
+			var entries = await source.ListAsync(path);
+			// Capture the path and source before awaiting. If the user moved elsewhere while the
+			// listing was in flight, the stale result is dropped rather than overwriting the new
+			// folder's rows.
+			if (path != _currentPath || source != _source) return;   // navigated away while listing
 
 			var rows = ToRows(entries, path);
 			// _rows holds the unsorted server listing, so both sides are compared in server order.

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
                 {
                     try
                     {
-                        await Dispatcher.InvokeAsync(async () =>
+                        await await Dispatcher.InvokeAsync(async () =>
                         {
                             // The connection may have been closed while the poll was waiting; if
                             // it is no longer listed, skip the refresh.

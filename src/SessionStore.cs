@@ -138,8 +138,8 @@ public sealed class SessionStore
 		foreach (var asking in _pending.Values)
 		{
 			if (asking.Decided || asking.Abandoned) continue;
-			// A test peer verifying on this machine is not a second sender.
-			if (asking.RemoteAddress != remoteAddress) continue;
+			// A test peer verifying from the same machine is not a second sender.
+			if (asking.RemoteAddress == remoteAddress && asking.PeerId != request.PeerId) continue;
 			if (asking.PeerId == request.PeerId)
 			{
 				// The same peer, re-requesting (a connection restarting itself) should not
@@ -336,6 +336,8 @@ public sealed class SessionStore
 		{
 			_byPeer.TryRemove(peerId, out _);
 			_byToken.TryRemove(earlier.Token, out _);
+			earlier.End();
+			SessionEnded?.Invoke(earlier);
 		}
 
 		var session = new Session
@@ -464,8 +466,7 @@ public sealed class SessionStore
 	{
 		// Only a pending ask takes an answer, so a second answer, or one given after withdrawal,
 		// is ignored.
-		if (_resumeAnswers.TryGetValue(id, out var answer) && answer == "pending")
-			_resumeAnswers[id] = yes ? "yes" : "no";
+		_resumeAnswers.TryUpdate(id, yes ? "yes" : "no", "pending");
 	}
 
 	/// <summary>Takes an ask back - the person walked away, or connecting lost out to the

@@ -255,9 +255,11 @@ public sealed class ShareServer
 
         // The share set is installed before the listener starts, so the first request already sees
         // it. `_app` is set only after StartAsync succeeds, so a failed bind leaves IsRunning
-        // false and a later call is not turned away by the guard at the top.
+        // false and a later call is not turned away by the guard at the top; the unstarted app and
+        // the sharing marker are let go then.
         _shares = shares;
-        await app.StartAsync();
+        try { await app.StartAsync(); }
+        catch { await app.DisposeAsync(); _sharingMarker?.Dispose(); _sharingMarker = null; throw; }
         _app = app;
 
         // The loopback port is ephemeral, so it is read back from Kestrel. If that fails, it falls

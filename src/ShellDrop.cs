@@ -154,12 +154,12 @@ namespace FastShare
             }
             catch { return null; }
             // A trailing separator is removed first so that appending one below does not double
-            // it. For example, C:\Data\ becomes C:\Data.
+            // it. For example, C:\Data\ becomes C:\Data; a drive root such as C:\ keeps its own.
             root = Path.TrimEndingDirectorySeparator(folder);
             // The separator is appended so a sibling sharing the prefix fails: with folder
             // C:\Data, the candidate C:\Data2 is rejected. A name of ".." or "." resolves to the
             // parent or to the folder itself, and both fail this check too.
-            if (!candidate.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
+            if (!candidate.StartsWith(Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
             if (!Directory.Exists(candidate)) return null;
             return new Target(candidate, FriendlyName(candidate));
         }

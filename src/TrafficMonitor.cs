@@ -202,6 +202,7 @@ public static class TrafficMonitor
                 {
                     // Floored at zero so the count never goes negative.
                     flow.ChecksInFlight = Math.Max(0, flow.ChecksInFlight - 1);
+                    flow.Checking = flow.ChecksInFlight > 0;
                     // The 90-second quiet limit then counts from the end of the check, not from
                     // its start.
                     flow.LastUtc = DateTime.UtcNow;

@@ -66,12 +66,12 @@ public sealed class TunnelService : IAsyncDisposable
                 socket.Options.KeepAliveInterval = TunnelFrames.KeepAliveInterval;
                 socket.Options.KeepAliveTimeout = TunnelFrames.KeepAliveTimeout;
                 // The host answers a self-signed certificate. Trust exactly the pinned
-                // fingerprint, or (absent one) the host the code itself resolved.
+                // fingerprint; without one, no certificate is trusted.
                 socket.Options.RemoteCertificateValidationCallback =
                     (_, cert, _, _) => cert is not null
-                        && (string.IsNullOrEmpty(host.Fingerprint)
-                            || Convert.ToHexStringLower(SHA256.HashData(cert.GetRawCertData()))
-                                .Equals(host.Fingerprint, StringComparison.OrdinalIgnoreCase));
+                        && !string.IsNullOrEmpty(host.Fingerprint)
+                        && Convert.ToHexStringLower(SHA256.HashData(cert.GetRawCertData()))
+                                .Equals(host.Fingerprint, StringComparison.OrdinalIgnoreCase);
 
                 await socket.ConnectAsync(new Uri($"wss://{host.Host}:{host.Port}/api/tunnel"), ct);
                 Interlocked.Increment(ref _connected);

@@ -125,9 +125,9 @@ public static class Updater
             {
                 TargetHost = "fastshare",
                 RemoteCertificateValidationCallback = (_, cert, _, _) =>
-                    cert != null && (string.IsNullOrEmpty(fingerprint) ||
+                    cert != null && !string.IsNullOrEmpty(fingerprint) &&
                         Convert.ToHexStringLower(SHA256.HashData(cert.GetRawCertData()))
-                            .Equals(fingerprint, StringComparison.OrdinalIgnoreCase))
+                            .Equals(fingerprint, StringComparison.OrdinalIgnoreCase)
             }
         });
         http.Timeout = Timeout.InfiniteTimeSpan;

@@ -50,7 +50,7 @@ public class ActivityTests
         var usable = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         a.Server.Tunnels.Changed += () => { if (a.Server.Tunnels.Usable.Count > 0) usable.TrySetResult(); };
         await using var service = new TunnelService { PeerKey = a.Config.PeerId, WriteTarget = () => (writes.Info!, reverse.Token) };
-        service.Start(a.Remote, bAtA.Grant!.Token, () => new ShareSet([b.Share]));
+        service.Start(a.Remote with { Fingerprint = a.Server.Info!.Fingerprint }, bAtA.Grant!.Token, () => new ShareSet([b.Share]));
         await usable.Task.WaitAsync(ct);
         var tunnel = a.Server.Tunnels.Usable.Single();
         using var announcer = new ApiClient(a.Remote, tunnel.CreateTransport());
@@ -67,6 +67,9 @@ public class ActivityTests
         await new Downloader(tunnel).RunAsync([new PlanItem(b.ShareName + "/report.txt", dest, 300_000)], ct);
         var flow = TrafficMonitor.Active().Single(f => FromA(f.Key));
         Assert.Equal((TransferDirection.Upload, 300_000L, 300_000L, 1), (flow.Direction, flow.Total, flow.Bytes, flow.Files));
+        // A full-file check shows on the flow only while it runs.
+        await announcer.HashAsync([b.ShareName + "/report.txt"], ct);
+        Assert.False(TrafficMonitor.Active().Single(f => FromA(f.Key)).Checking);
 
         await announcer.AnnounceAsync(true, 300_000, 1, false, ct, result: "cancelled");
         Assert.Equal("Cancelled by A", TrafficMonitor.Active().Single(f => FromA(f.Key)).Stopped);

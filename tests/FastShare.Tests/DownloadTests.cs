@@ -78,6 +78,15 @@ public class DownloadTests
         Assert.Equal(8L << 20, second.ResumedBytes);
         Assert.Equal(1L << 20, second.Stats.BytesDone);
         AssertSameTree(Path.GetDirectoryName(big)!, dest);
+
+        // A cancel (a pause) keeps the chunk on disk too.
+        using var pause = new CancellationTokenSource();
+        Downloader paused = null!;
+        paused = new Downloader(new Flaky(api) { RangeFails = () => { if (paused.Stats.BytesDone >= 8 << 20) pause.Cancel(); return false; } });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => paused.RunAsync(plan, pause.Token));
+        var resumed = new Downloader(api);
+        await resumed.RunAsync(plan, Ct);
+        Assert.Equal(8L << 20, resumed.ResumedBytes);
     }
 
     [Fact]

@@ -70,6 +70,11 @@ public class ShareTests
 
         var again = store.Request(new SessionRequest("peer", "guest"), Remote, out _);
         Assert.Equal(("denied", "kicked"), (again.State, again.Reason));
+
+        // One asker at a time: a second machine asking while the first waits is told the host is busy.
+        store.Request(new SessionRequest("first", "guest"), Remote, out _);
+        var second = store.Request(new SessionRequest("second", "guest"), "192.0.2.11", out _);
+        Assert.Equal(("denied", "busy"), (second.State, second.Reason));
     }
 
     [Fact]
@@ -77,7 +82,9 @@ public class ShareTests
     {
         string one = Directory.CreateTempSubdirectory("one-").FullName, two = Directory.CreateTempSubdirectory("two-").FullName;
         var store = new SessionStore();
+        var earlier = store.CreateReverse("host", "A", Permissions.All);
         store.CreateReverse("host", "A", Permissions.ReadOnly with { Shares = [Path.GetFileName(one)] });
+        Assert.True(earlier.Ended.IsCancellationRequested);   // re-issuing ends the earlier session
 
         var seen = new ShareSet([one, two]).Restrict(store.ReversePermissions("host")!.Shares!);
         Assert.Equal([Path.GetFileName(one)], seen.Names);

@@ -26,8 +26,15 @@ public class TunnelTests
         await writes.StartAsync(b.Config, loopbackOnly: true);
         var usable = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         a.Server.Tunnels.Changed += () => { if (a.Server.Tunnels.Usable.Count > 0) usable.TrySetResult(); };
+        // Without A's pinned fingerprint, no certificate is trusted and no socket comes up.
+        await using (var unpinned = new TunnelService())
+        {
+            unpinned.Start(a.Remote, bAtA.Grant!.Token, () => new ShareSet([b.Share]));
+            await Task.Delay(1000, ct);
+            Assert.Equal(0, unpinned.ConnectedSockets);
+        }
         await using var service = new TunnelService { WriteTarget = () => (writes.Info!, reverse.Token) };
-        service.Start(a.Remote, bAtA.Grant!.Token, () => new ShareSet([b.Share]));
+        service.Start(a.Remote with { Fingerprint = a.Server.Info!.Fingerprint }, bAtA.Grant!.Token, () => new ShareSet([b.Share]));
         await usable.Task.WaitAsync(ct);
         var tunnel = a.Server.Tunnels.Usable.Single();
         Assert.Equal(bId, tunnel.PeerId);

@@ -25,6 +25,7 @@ public class UpdateTests
         string fingerprint = host.Server.Info!.Fingerprint;
         byte[] package = File.ReadAllBytes(Updater.BuildPackage(release));
 
+        Assert.Null(await Updater.CheckAsync("127.0.0.1", port, ""));   // no fingerprint trusts no certificate
         var offered = await Updater.CheckAsync("127.0.0.1", port, fingerprint);
         Assert.True(Updater.IsNewer(offered!.Version));
         string zip = await Updater.DownloadAsync("127.0.0.1", port, fingerprint, (_, _) => { }, CancellationToken.None);

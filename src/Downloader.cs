@@ -314,21 +314,10 @@ public sealed class Downloader
             }
             finally { handle.Dispose(); }
         }
-        catch (OperationCanceledException)
-        {
-            // A cancel keeps the chunks already in place, as a failure does, so the next run
-            // fetches only the rest.
-            foreach (var attempt in attempts) attempt.Rollback();   // the cancelled run's bytes leave the stats (D4-H2)
-            lock (noteLock)
-            {
-                if (item.ModifiedUnixMs > 0 && done.Count > 0) WriteNote(notePath, item, done);
-                else { BundleIo.TryDelete(part); BundleIo.TryDelete(notePath); }
-            }
-            throw;
-        }
         catch
         {
-            foreach (var attempt in attempts) attempt.Rollback();   // no committed state for retry/timeout bytes
+            // A cancel lands here too: it keeps the chunks already in place, as a failure does.
+            foreach (var attempt in attempts) attempt.Rollback();   // no committed state for cancelled, retry or timeout bytes (D4-H2)
             // A note is kept only when the date is known, because ReadResumable ignores notes
             // without one.
             lock (noteLock)

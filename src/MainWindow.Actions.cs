@@ -1,7 +1,3 @@
-using System.Windows;
-using System.Windows.Input;
-using System.Windows.Threading;
-
 namespace FastShare;
 
 public partial class MainWindow : Window
@@ -10,7 +6,7 @@ public partial class MainWindow : Window
     {
         if (RecentList.SelectedItem is not ConnectionRow row) return;
 
-        string? typed = PromptDialog.Ask(this, "Rename", $"Name for {row.DisplayName}:", row.DisplayName, null, null);
+        string? typed = PromptDialog.Ask(this, "Rename", $"Name for {row.DisplayName}:", row.DisplayName);
         // A null answer leaves the name as it was.
         if (typed is null) return;
 
@@ -105,15 +101,15 @@ public partial class MainWindow : Window
         var code = ShortCode.AddressPart(codeOrKeyword);
         if (code is not null)
         {
-            // Parsed again only for the announced part; host and port come from ResolveTarget.
-            ShortCode.TryParse(codeOrKeyword, out string _, out int _, out string? announced);
+            // Parsed again only for the secret part; host and port come from ResolveTarget.
+            ShortCode.TryParse(codeOrKeyword, out string _, out int _, out string? secret);
 
             // A known LAN address skips discovery; otherwise the network gets 800 ms to answer.
             var found = lanHint is { } hint
                 ? new List<(string Host, int Port)> { hint }
-                : await LanDiscovery.FindAllAsync(code, announced, info.Port, TimeSpan.FromMilliseconds(800));
+                : await LanDiscovery.FindAllAsync(code, secret, info.Port, TimeSpan.FromMilliseconds(800));
 
-            (string Host, int Port)? found1 = found.Count switch
+            (string Host, int Port)? picked = found.Count switch
             {
                 0 => null,
                 1 => found[0],
@@ -131,7 +127,7 @@ public partial class MainWindow : Window
             // The live address replaces the resolved one. The fingerprint and machine name come
             // from the saved entry for that address when there is one, so a PC found at a new
             // address is still checked against its saved fingerprint.
-            if (found1 is { } live)
+            if (picked is { } live)
             {
                 Diagnostics.Log("connect", $"{code} is on this network at {live.Host}:{live.Port}");
                 onThisNetwork = true;
@@ -181,10 +177,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        var dialog2 = new ConnectDialog(this, NameFor(info),
+        var connectDialog = new ConnectDialog(this, NameFor(info),
                                         token => AttemptAsync(info, codeOrKeyword, token, switchTo: true),
                                         connectingToOurselves: ShortCode.IsPrivate(info.Host));
-        if (dialog2.ShowDialog() == true) { CodeBox.Text = ""; Tabs.SelectedItem = BrowseTab; }
+        if (connectDialog.ShowDialog() == true) { CodeBox.Text = ""; Tabs.SelectedItem = BrowseTab; }
     }
 
     /// <summary>
@@ -330,13 +326,13 @@ public partial class MainWindow : Window
         if (text.StartsWith("FS1-", StringComparison.OrdinalIgnoreCase))
             return AppConfig.ParseCode(text);
 
-        if (!ShortCode.TryParse(text, out string h, out int p))
+        if (!ShortCode.TryParse(text, out string host, out int port))
             throw new FormatException("That is not a FastShare code. Paste the ten-character code, or an address.");
 
-        var r = _config.Recent.FirstOrDefault(x => x.Port == p && x.Host.Equals(h, StringComparison.OrdinalIgnoreCase));
+        var saved = _config.Recent.FirstOrDefault(x => x.Port == port && x.Host.Equals(host, StringComparison.OrdinalIgnoreCase));
         // A short code carries only host and port. The saved fingerprint and machine name are
         // reused when this address was seen before; with no saved entry the fingerprint is empty.
-        return new ConnectionInfo(h, p, "", r?.PinnedFingerprint ?? "", r?.MachineName);
+        return new ConnectionInfo(host, port, "", saved?.PinnedFingerprint ?? "", saved?.MachineName);
     }
 
     /// <summary>
@@ -493,10 +489,10 @@ public partial class MainWindow : Window
 
     private string NameFor(ConnectionInfo info)
     {
-        var r = _config.Recent.FirstOrDefault(x => x.Port == info.Port &&
+        var saved = _config.Recent.FirstOrDefault(x => x.Port == info.Port &&
                                                    x.Host.Equals(info.Host, StringComparison.OrdinalIgnoreCase));
         // A saved non-blank name wins over the connection's own display name.
-        return string.IsNullOrWhiteSpace(r?.Name) ? info.DisplayName : r.Name!;
+        return string.IsNullOrWhiteSpace(saved?.Name) ? info.DisplayName : saved.Name!;
     }
 
     private void RebuildTreeRoot(string label)
@@ -697,8 +693,6 @@ public partial class MainWindow : Window
                 if (connection.Kind == ConnectionKind.Outbound && connection.Info is { } lost)
                     ReconnectAsync(lost, connection.Name);
             }
-
-            return;
         }
     }
 

@@ -1,13 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-
 namespace FastShare;
 
 // File operations on the folder on screen, and the saved connections and
@@ -34,7 +24,7 @@ public partial class MainWindow
             ? "Download"
             : "Download \"" + CurrentFolderName() + "\"";
 
-        MenuUpload.IsEnabled = CanSendHere & hasFolder;
+        MenuUpload.IsEnabled = CanSendHere && hasFolder;
 
         // The list pattern matches exactly one selected row, and only when it is a folder. Any
         // other selection uploads into the folder on screen.
@@ -44,11 +34,11 @@ public partial class MainWindow
 
         ShowArchiveMenu(selected);
 
-        MenuNewFolder.IsEnabled = CanModifyHere & hasFolder;
-        MenuNewFile.IsEnabled = CanModifyHere & hasFolder;
+        MenuNewFolder.IsEnabled = CanModifyHere && hasFolder;
+        MenuNewFile.IsEnabled = CanModifyHere && hasFolder;
         MenuCopy.IsEnabled = CanModifyHere && count > 0;
         MenuCut.IsEnabled = CanModifyHere && count > 0;
-        MenuPaste.IsEnabled = CanModifyHere & hasFolder && _clipboard.Count > 0;
+        MenuPaste.IsEnabled = CanModifyHere && hasFolder && _clipboard.Count > 0;
         MenuRename.IsEnabled = CanModifyHere && count == 1;
         MenuDelete.IsEnabled = CanDeleteHere && count > 0;
     }
@@ -295,20 +285,20 @@ public partial class MainWindow
 
     private void CopySelection(bool cut)
     {
-        var rows = FileList.SelectedItems.Cast<ListRow>()
+        var paths = FileList.SelectedItems.Cast<ListRow>()
             .Select(r => r.RemotePath).ToList();
 
-        if (rows.Count == 0)
+        if (paths.Count == 0)
         {
             return;
         }
 
         // Only the paths are stored. Nothing is read until the paste, so the sources can change in
         // between.
-        _clipboard = rows;
+        _clipboard = paths;
         _clipboardIsCut = cut;
 
-        TransferText.Text = $"{(cut ? "Cut" : "Copied")} {rows.Count} item(s) — paste into another folder.";
+        TransferText.Text = $"{(cut ? "Cut" : "Copied")} {paths.Count} item(s) — paste into another folder.";
     }
 
     /// <summary>
@@ -694,8 +684,7 @@ public partial class MainWindow
 
     private void OnRecentSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        var selected = RecentList.SelectedItem is ConnectionRow;
-        ForgetButton.IsEnabled = selected;
+        ForgetButton.IsEnabled = RecentList.SelectedItem is ConnectionRow;
     }
 
     /// <summary>
@@ -827,9 +816,9 @@ public partial class MainWindow
         {
             // Connections with no host are skipped, because they give no endpoint to match
             // against.
-            if (connection.Info is { Host.Length: > 0 } which)
+            if (connection.Info is { Host.Length: > 0 } info)
             {
-                set.Endpoints.Add($"{which.Host}:{which.Port}");
+                set.Endpoints.Add($"{info.Host}:{info.Port}");
             }
         }
 

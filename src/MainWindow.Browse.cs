@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Interop;
-using Microsoft.Win32;
 
 namespace FastShare;
 

@@ -1,11 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-
 namespace FastShare
 {
     public partial class MainWindow : Window
@@ -32,7 +24,7 @@ namespace FastShare
                 {
                     throw new TransferDiscardedException("Discarded - not enough free space", false);
                 }
-                free = (await api.DriveInfoForAsync(target, ct)).Item2;
+                free = (await api.DriveInfoForAsync(target, ct)).Free;
             }
 
             // Fields are copied to locals once so the null check and the writes below act on the
@@ -53,7 +45,7 @@ namespace FastShare
             await prep.StartedAsync();
             // The start announcement has to go out before any file is sent; the finally below
             // always sends the matching end announcement with the outcome.
-            await api.AnnounceAsync(false, sendBytes, sendFiles, true, ct, srcDrive, null);
+            await api.AnnounceAsync(false, sendBytes, sendFiles, true, ct, srcDrive);
             TellWaiting(Lane, Lane.Current?.With, again: true);
 
             // Stays "failed" unless the upload finishes or is cancelled, so any other exception is
@@ -129,7 +121,7 @@ namespace FastShare
                 {
                     granted = known.ToPermissions();
                     autoApprove = true;
-                    Diagnostics.Log("identity", $"reverse connect from {name}: allowed without asking (pinned host)", null);
+                    Diagnostics.Log("identity", $"reverse connect from {name}: allowed without asking (pinned host)");
                 }
                 else
                 {
@@ -232,7 +224,7 @@ namespace FastShare
             string code = !string.IsNullOrEmpty(grantCode) ? grantCode : rawCode;
             if (!string.Equals(code, rawCode, StringComparison.OrdinalIgnoreCase))
             {
-                Diagnostics.Log("connect", $"{resolved.DisplayName} has a new code; saved entry updated", null);
+                Diagnostics.Log("connect", $"{resolved.DisplayName} has a new code; saved entry updated");
             }
             // Loopback connections are never saved to the recent list.
             if (!local)
@@ -246,7 +238,7 @@ namespace FastShare
             {
                 if (_config.UpdateHost != info.Host || _config.UpdatePort != info.Port)
                 {
-                    Diagnostics.Log("update", $"update source follows the maintainer to {info.Host}:{info.Port}", null);
+                    Diagnostics.Log("update", $"update source follows the maintainer to {info.Host}:{info.Port}");
                     _config.UpdateHost = info.Host;
                     _config.UpdatePort = info.Port;
                     _config.Save();
@@ -272,7 +264,7 @@ namespace FastShare
 
             PingText.Text = $"{ping.Milliseconds:0} ms";
             ActivityLog.Note(TransferDirection.Download, $"{name} connected — sharing {ping.Shares.Length} folder(s) with you", LogKind.Network);
-            Diagnostics.Log("connect", $"{name} at {info.Host}:{info.Port} · direct HTTPS/1.1 · {ping.Milliseconds:0} ms RTT · {ping.Shares.Length} folder(s)", null);
+            Diagnostics.Log("connect", $"{name} at {info.Host}:{info.Port} · direct HTTPS/1.1 · {ping.Milliseconds:0} ms RTT · {ping.Shares.Length} folder(s)");
             StartPingTimer();
             // Loopback connections keep no grant token.
             _grantToken = local ? null : api.Grant?.Token;

@@ -1,9 +1,3 @@
-using System.IO;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-
 namespace FastShare;
 
 public partial class MainWindow : Window
@@ -121,7 +115,7 @@ public partial class MainWindow : Window
 
         await prep.StartedAsync();
         if (api != null)
-            await api.AnnounceAsync(true, totalBytes, plan.Count, true, ct, destDrive, null);
+            await api.AnnounceAsync(true, totalBytes, plan.Count, true, ct, destDrive);
         TellWaiting(Lane, Lane.Current?.With, again: true);
 
         // Starts as "failed" so any exception other than cancellation reaches the peer with that
@@ -164,13 +158,13 @@ public partial class MainWindow : Window
         }
     }
 
-    private Task<List<string>> CompareFilesAsync(ApiClient api, List<(string, string)> files, SessionRow? row, CancellationToken ct)
+    private Task<List<string>> CompareFilesAsync(ApiClient api, List<(string Remote, string Local)> files, SessionRow? row, CancellationToken ct)
         => Verify.CompareAsync(api, files, (done, total) => ShowCheckProgress(row, done, total), ct);
 
     private void ShowCheckProgress(SessionRow? row, int done, int total)
     {
         // Progress can be reported off the UI thread, so updates are posted to the dispatcher.
-        Dispatcher.BeginInvoke(new Action(() =>
+        Dispatcher.BeginInvoke(() =>
         {
             TransferText.Text = $"Checking files — {done:N0} of {total:N0}…";
             // The row is switched to checking once; later progress calls only update the text.
@@ -179,7 +173,7 @@ public partial class MainWindow : Window
                 row.Checking = true;
                 row.Refresh();
             }
-        }));
+        });
     }
 
     private async Task StartUploadAsync(

@@ -1,22 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Threading;
-using Microsoft.Win32;
-
 namespace FastShare;
 
-public partial class MainWindow : global::System.Windows.Window
+public partial class MainWindow : Window
 {
     private void SyncPeerFlows()
     {
@@ -29,8 +13,8 @@ public partial class MainWindow : global::System.Windows.Window
         _servedOutRate = flows.Exists(f => f.Direction == TransferDirection.Upload)
             ? _servedOutMeter.BytesPerSecond : 0;
         // The drives on this PC, taken from the shared folders.
-        string strip = DriveDetect.Label(DriveDetect.ForPaths(_config.Folders));
-        if (strip == "?") strip = null;  // No fixed disk to show, so there is nothing to say about this PC.
+        string? localDrive = DriveDetect.Label(DriveDetect.ForPaths(_config.Folders));
+        if (localDrive == "?") localDrive = null;  // No fixed disk to show, so there is nothing to say about this PC.
 
         foreach (var flow in flows)
         {
@@ -64,13 +48,13 @@ public partial class MainWindow : global::System.Windows.Window
             // Drives are set on the row: this PC is the source of an upload and the destination of a download.
             if (flow.Direction == TransferDirection.Upload)
             {
-                row.Entry.SourceDrive = strip;
+                row.Entry.SourceDrive = localDrive;
                 row.Entry.DestDrive = flow.PeerDrive;
             }
             else
             {
                 row.Entry.SourceDrive = flow.PeerDrive;
-                row.Entry.DestDrive = strip;
+                row.Entry.DestDrive = localDrive;
             }
         }
 
@@ -133,7 +117,7 @@ public partial class MainWindow : global::System.Windows.Window
 
         // With nothing running, the first queued person is shown with a count of the rest. For
         // example, three waiting adds "(+2 more waiting)".
-        string peerLevel = flows.Count switch
+        _peerActivity = flows.Count switch
         {
             0 => queued.Count > 0 ? PreparingText(queued[0]).detail + (queued.Count > 1 ? $" (+{queued.Count - 1} more waiting)" : "") : null,
             1 => DescribeFlow(flows[0], _flowRows.GetValueOrDefault(flows[0].Key)),
@@ -143,7 +127,6 @@ public partial class MainWindow : global::System.Windows.Window
                      ? $"{Format.Bytes(flows.Sum(f => f.Bytes))} / {Format.Bytes(flows.Sum(f => f.Total))}"
                      : $"{Format.Bytes(flows.Sum(f => f.Bytes))} so far"),
         };
-        _peerActivity = peerLevel;
 
         // Long enough to skip the pause between files on a slow link, short enough that a cancellation shows quickly.
         foreach (var flow in TrafficMonitor.Sweep(TimeSpan.FromSeconds(2.5)))
@@ -178,13 +161,13 @@ public partial class MainWindow : global::System.Windows.Window
                 if (flow.Direction == TransferDirection.Upload)
                 {
                     // The drives are set again from this pass's values before the entry is stored.
-                    row.Entry.SourceDrive = strip;
+                    row.Entry.SourceDrive = localDrive;
                     row.Entry.DestDrive = flow.PeerDrive;
                 }
                 else
                 {
                     row.Entry.SourceDrive = flow.PeerDrive;
-                    row.Entry.DestDrive = strip;
+                    row.Entry.DestDrive = localDrive;
                 }
                 RecordHistory(row.Entry);
                 // A floor of 1 ms keeps the average rate from dividing by zero on an instant
@@ -307,10 +290,10 @@ public partial class MainWindow : global::System.Windows.Window
     private void RecordHistory(HistoryEntry entry)
     {
         // Trimmed rather than rejected, so an unusually large transfer is still recorded.
-        if (entry.FileNames is { Count: > 2000 } names) entry.FileNames = [.. names.Take(2000)];
-        if (entry.FolderNames is { Count: > 2000 } folders) entry.FolderNames = [.. folders.Take(2000)];
+        if (entry.FileNames is { Count: > HistoryNameCap } names) entry.FileNames = [.. names.Take(HistoryNameCap)];
+        if (entry.FolderNames is { Count: > HistoryNameCap } folders) entry.FolderNames = [.. folders.Take(HistoryNameCap)];
         _config.History.Add(entry);
-        while (_config.History.Count > 2000) _config.History.RemoveAt(0);
+        while (_config.History.Count > MaxHistory) _config.History.RemoveAt(0);
         // On every record, all entries older than the newest HistoryDetailKept lose their file
         // lists.
         for (int i = 0; i < _config.History.Count - HistoryDetailKept; i++)
@@ -494,10 +477,9 @@ public partial class MainWindow : global::System.Windows.Window
             FitColumns();
             return;
         }
-        double s = scale;
-        double font = 12 * s;
-        Resources["TileWidth"] = 92 * s;
-        Resources["TileGlyphSize"] = 34 * s;
+        double font = 12 * scale;
+        Resources["TileWidth"] = 92 * scale;
+        Resources["TileGlyphSize"] = 34 * scale;
         Resources["TileFontSize"] = font;
         // For example, at scale 1.0 the font is 12 and 12 × 1.35 × 4 = 64.8, so the height is 65.
         Resources["TileNameHeight"] = Math.Ceiling(font * 1.35 * 4);   // Exactly four lines, so a long list does not reflow the grid as names appear.
@@ -514,7 +496,7 @@ public partial class MainWindow : global::System.Windows.Window
         // Only the details view has columns to fit.
         if (FileList.View is not GridView || NameColumn == null) return;
         // The fixed columns and the scrollbar allowance.
-        double nameWidth = ((FrameworkElement)FileList).ActualWidth - 500 - 34;
+        double nameWidth = FileList.ActualWidth - 500 - 34;
         NameColumn.Width = Math.Max(180, nameWidth);
     }
 

@@ -1,10 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-
 namespace FastShare;
 
 public partial class MainWindow : Window
@@ -92,9 +85,9 @@ public partial class MainWindow : Window
                 continue;
             }
             if (answer == ApiClient.ResumeAnswer.NotSupported)
-                Diagnostics.Log("transfer", $"{peerName}'s FastShare cannot be asked about resuming (older version); resuming anyway", null);
+                Diagnostics.Log("transfer", $"{peerName}'s FastShare cannot be asked about resuming (older version); resuming anyway");
 
-            Diagnostics.Log("transfer", $"resuming {what}", null);
+            Diagnostics.Log("transfer", $"resuming {what}");
             await StartResumeAsync(record, connection);
         }
     }
@@ -147,7 +140,7 @@ public partial class MainWindow : Window
                     $"{direction} · {stats.FilesDone:N0} files · {Format.Bytes(bytes)} · {seconds:0.0}s · "
                     + $"avg {Format.Rate(bytes / seconds)} · drives {_batch?.SourceDrive ?? "?"}→{_batch?.DestDrive ?? "?"} · "
                     + $"peer {_batch?.Counterparty ?? CurrentPeerName()}"
-                    + (stats.Errors.Count > 0 ? $" · {stats.Errors.Count} failed" : ""), null);
+                    + (stats.Errors.Count > 0 ? $" · {stats.Errors.Count} failed" : ""));
 
                 if (_batch is { } batch)
                     _activeRow.Details = batch.Lines();
@@ -196,7 +189,7 @@ public partial class MainWindow : Window
                 FinishRow(_activeRow, "Paused - FastShare was closed; resume next time you connect");
                 RecordHistory(_activeRow.Entry);
                 Diagnostics.Log("transfer",
-                    "paused for close at " + Format.Bytes(stats.BytesDone) + " of " + Format.Bytes(stats.TotalBytes), null);
+                    "paused for close at " + Format.Bytes(stats.BytesDone) + " of " + Format.Bytes(stats.TotalBytes));
             }
             catch (OperationCanceledException)
             {
@@ -269,8 +262,7 @@ public partial class MainWindow : Window
                     _activeRow.Entry.FolderNames = _batch?.Folders.ToList();
                     _activeRow.Entry.SourceDrive = _batch?.SourceDrive;
                     _activeRow.Entry.DestDrive = _batch?.DestDrive;
-                    var by = Lane.CancelledBy;
-                    FinishRow(_activeRow, by != null ? "Cancelled by " + by : "Cancelled");
+                    FinishRow(_activeRow, cancelledBy != null ? "Cancelled by " + cancelledBy : "Cancelled");
                     RecordHistory(_activeRow.Entry);
                 }
             }

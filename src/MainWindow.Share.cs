@@ -278,7 +278,7 @@ public partial class MainWindow : Window
     private void OnSessionRightDown(object sender, MouseButtonEventArgs e) => SelectRowUnder(SessionList, e);
 
     /// <summary>The row right-clicked becomes the selection, so what follows acts on it.</summary>
-    private static void SelectRowUnder(System.Windows.Controls.Primitives.Selector list, MouseButtonEventArgs e)
+    private static void SelectRowUnder(Selector list, MouseButtonEventArgs e)
     {
         if (WpfHelpers.FindListBoxItem(e.OriginalSource as DependencyObject) is { } item)
             list.SelectedItem = item.DataContext;

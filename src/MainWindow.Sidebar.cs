@@ -1,7 +1,3 @@
-using System.IO;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 using Microsoft.Win32;
 
 namespace FastShare;
@@ -477,11 +473,10 @@ public partial class MainWindow
 	}
 
 	/// <summary>Asks the selected peer to share their folders back.</summary>
-	private async void OnSessionConnectClick(object sender, RoutedEventArgs e)
+	private void OnSessionConnectClick(object sender, RoutedEventArgs e)
 	{
 		if (SessionList.SelectedItem is not SessionStore.Session session) return;
 		AskForShareBack(session.DisplayName);
-		await Task.CompletedTask;
 	}
 
 	/// <summary>Rename whichever peer is selected — same rule as the sidebar's Rename: empty restores
@@ -627,8 +622,8 @@ public partial class MainWindow
 		// no navigation path can forget to refresh it.
 		_addressText = BuildAddressText(rootName, segments);
 		// Deferred to Loaded priority, so the scroll runs after the new crumbs are laid out.
-		Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded,
-			(Action)(() => CrumbScroller.ScrollToRightEnd()));
+		Dispatcher.BeginInvoke(DispatcherPriority.Loaded,
+			() => CrumbScroller.ScrollToRightEnd());
 	}
 
 	/// <summary>Root name plus every segment of the current path, slash-separated.</summary>

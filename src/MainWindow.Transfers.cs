@@ -487,7 +487,7 @@ public partial class MainWindow : Window
         var ours = uploader.Written.Where(p => !wasThere.Contains(p)).ToList();
         if (ours.Count == 0) return;
         if (await api.DeleteAsync(ours, CancellationToken.None) is { } problem)
-            Diagnostics.Log("transfer", "cancel cleanup on the peer: " + problem, null);
+            Diagnostics.Log("transfer", "cancel cleanup on the peer: " + problem);
     }
 
     // ————— after a transfer: checking, retrying, resuming —————
@@ -676,9 +676,9 @@ public partial class MainWindow : Window
 
         SyncPeerFlows();
         // Our own transfers speak first; what peers do shows when we do nothing, and is cleared once they stop.
-        var own = new[] { (_downLane, _downStats, "Receiving"), (_upLane, _upStats, "Sending") }
-            .Where(x => x.Item2 is { TotalFiles: > 0 } && x.Item1.ActiveRow is { Checking: false })
-            .Select(x => ActiveProgress(x.Item3, x.Item2!, x.Item1.ActiveRow))
+        var own = new[] { (Lane: _downLane, Stats: _downStats, Verb: "Receiving"), (Lane: _upLane, Stats: _upStats, Verb: "Sending") }
+            .Where(x => x.Stats is { TotalFiles: > 0 } && x.Lane.ActiveRow is { Checking: false })
+            .Select(x => ActiveProgress(x.Verb, x.Stats!, x.Lane.ActiveRow))
             .ToList();
         if (own.Count > 0)
         {

@@ -1,9 +1,3 @@
-using System;
-using System.Linq;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-
 namespace FastShare;
 
 public partial class MainWindow : Window
@@ -41,9 +35,8 @@ public partial class MainWindow : Window
         // hide can still show it.
         if (_toldAboutTray || _tray == null) return;
         _toldAboutTray = true;
-        var sharing = _server.IsSharing;
         _tray.Notify("FastShare is still running",
-            sharing
+            _server.IsSharing
                 ? "Still sharing. Right-click the icon and choose Quit to close it completely."
                 : "Click the icon to bring it back, or right-click it to quit.",
             balloon: false);
@@ -95,7 +88,7 @@ public partial class MainWindow : Window
     /// Otherwise a running transfer has to be confirmed first; then every host is left and every
     /// session ended before the window really closes, so the other side doesn't have to wait out
     /// a heartbeat timeout.</summary>
-    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+    protected override void OnClosing(CancelEventArgs e)
     {
         // a second pass that an async close re-enters when it calls Close() agreeing — the
         // window is already on its way out, and none of the logic below wants to run again

@@ -1,11 +1,3 @@
-using System.IO;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-
 namespace FastShare;
 
 public partial class MainWindow : Window
@@ -33,9 +25,9 @@ public partial class MainWindow : Window
     }
 
     /// <summary>The active row's second line: files left, bytes moved, the time taken and the time remaining.</summary>
-    internal static string ActiveProgress(string verb, TransferStats s, SessionRow? row)
+    internal static string ActiveProgress(string verb, TransferStats stats, SessionRow? row)
     {
-        string line = $"{verb} · {FilesLeft(s.TotalFiles - s.FilesDone)} · {Format.Bytes(s.BytesDone)} / {Format.Bytes(s.TotalBytes)}";
+        string line = $"{verb} · {FilesLeft(stats.TotalFiles - stats.FilesDone)} · {Format.Bytes(stats.BytesDone)} / {Format.Bytes(stats.TotalBytes)}";
         if (row is not null) line += " · " + Format.Duration((DateTime.UtcNow - row.Entry.WhenUtc).TotalSeconds) + " elapsed";
         // The remaining part is left out while the row has no estimate.
         return line + (row?.SecondsLeft is double left ? " · " + Format.Duration(left) + " remaining" : "");

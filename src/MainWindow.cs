@@ -1,22 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Interop;
-using System.Windows.Media.Animation;
-using System.Windows.Shell;
-using System.Windows.Threading;
-using System.Text.Json.Nodes;
-using Microsoft.Win32;
-using System.Text.Json;
-
 namespace FastShare;
 
 public partial class MainWindow : Window

@@ -23,7 +23,7 @@ public sealed class SessionStore
 	/// <summary>Whether this peer has already been turned away this run.</summary>
 	public Func<string, bool> IsBlocked { get; set; } = _ => false;
 
-	/// <summary>The notes that should travel with the approval prompt.</summary>
+	/// <summary>The share names that should travel with the approval prompt.</summary>
 	public Func<IReadOnlyList<string>> AvailableShares { get; set; } = Array.Empty<string>;
 
 	/// <summary>The access this host already decided to give a peer before, if any.</summary>
@@ -45,7 +45,7 @@ public sealed class SessionStore
 	/// <summary>The access code that is actually in force right now.</summary>
 	public Func<string> CurrentCode { get; set; } = () => null;
 
-	/// <summary>An issue that is trusted to approve itself.</summary>
+	/// <summary>An ask that is trusted to approve itself.</summary>
 	public event Action<PendingApproval> AutoApproved;
 
 	public event Action<PendingApproval> ApprovalNeeded;
@@ -62,9 +62,9 @@ public sealed class SessionStore
 		var now = DateTime.UtcNow;
 		// Enumerating a ConcurrentDictionary while removing from it is allowed. Challenges older
 		// than two minutes are pruned on every issue.
-		foreach (var (issued, from) in _challenges)
-			if (now - from > TimeSpan.FromMinutes(2))
-				_challenges.TryRemove(issued, out _);
+		foreach (var (challenge, issuedAt) in _challenges)
+			if (now - issuedAt > TimeSpan.FromMinutes(2))
+				_challenges.TryRemove(challenge, out _);
 
 		// Clearing drops fresh challenges too, so a request still holding one then fails
 		// verification and must ask again.
@@ -223,11 +223,11 @@ public sealed class SessionStore
 
 	private void SweepPending()
 	{
-		var cutoff = DateTime.UtcNow;
+		var now = DateTime.UtcNow;
 
 		foreach (var (key, approval) in _pending)
 		{
-			var age = cutoff - approval.RaisedUtc;
+			var age = now - approval.RaisedUtc;
 			// An undecided ask is dead once its window is gone - or once it stops being
 			// polled. An answered one lingers a little longer so the asker's next poll
 			// still finds it and says yes or no.
@@ -249,8 +249,8 @@ public sealed class SessionStore
 	/// host's own state rather than trusting a message about it, so a missed message
 	/// cannot leave a stale prompt on screen.</summary>
 	public bool IsPending(string requestId) =>
-		_pending.TryGetValue(requestId, out var a) && !a.Decided && !a.Abandoned
-		&& DateTime.UtcNow - a.RaisedUtc <= PendingLifetime;
+		_pending.TryGetValue(requestId, out var approval) && !approval.Decided && !approval.Abandoned
+		&& DateTime.UtcNow - approval.RaisedUtc <= PendingLifetime;
 
 	/// <summary>
 	/// Where the asker's connection is told its fate. This doubles as the wait:
@@ -592,7 +592,7 @@ public sealed class SessionStore
 	public IReadOnlyList<Session> Active => [.. _byToken.Values];
 
 	// ------------------------------------------------------------------
-	// Share-back: ask a peer to send its own notes in the other direction.
+	// Share-back: ask a peer to send its own shares in the other direction.
 	//
 	// The host cannot open a connection to a guest it never hosted, so this
 	// rides the guest's existing long-poll: the ask waits in this flag until

@@ -73,7 +73,7 @@ public sealed class ShareServer
     /// <summary>Whether serving sharing's HTTP interface while running on loopback alone, without claiming its port on the LAN or advertising itself.</summary>
     public bool IsLoopbackOnly { get; private set; }
 
-    private System.Threading.Mutex? _sharingMarker;
+    private Mutex? _sharingMarker;
 
     /// <summary>Whether this process is sharing over the LAN.</summary>
     public bool IsSharing => _app is not null && !IsLoopbackOnly;
@@ -99,9 +99,9 @@ public sealed class ShareServer
 
         // LoadOrCreate may replace the password when it makes a new certificate. It is written
         // back so the Save below keeps it together with that certificate.
-        string cpw = config.CertPassword;
-        var certificate = CertStore.LoadOrCreate(AppConfig.CertPath, ref cpw);
-        config.CertPassword = cpw;
+        string certPassword = config.CertPassword;
+        var certificate = CertStore.LoadOrCreate(AppConfig.CertPath, ref certPassword);
+        config.CertPassword = certPassword;
         // Sharing binds the wildcard, so the address other machines should be given has to be known explicitly, and persisted with the
         // rest of the config, or the share code that was just printed could point at a different place than the one that is serving it.
         // A loopback-only server never binds that wildcard, so address discovery is skipped outright.
@@ -143,7 +143,7 @@ public sealed class ShareServer
         {
             // Created unowned: the named object's existence is the marker, and it lasts until
             // StopAsync disposes it. "Local\\" limits it to the current logon session.
-            _sharingMarker ??= new System.Threading.Mutex(false, "Local\\FastShare.Sharing");
+            _sharingMarker ??= new Mutex(false, Updater.SharingMutexName);
             // At most 40 probes 250 ms apart, 10 s in all. If the port is still taken after that,
             // startup carries on and the bind in app.StartAsync fails.
             for (int waited = 0; waited < 40 && !PortIsFree(config.Port); waited++) await Task.Delay(250);
@@ -280,10 +280,9 @@ public sealed class ShareServer
             if (OwnsSessions)
             {
                 // Sign-ins are checked against the current secret and the current code.
-                var settings = config;
                 // Both are read at sign-in time, so a Recode or a changed secret applies to the
                 // next sign-in without restarting.
-                Sessions.CodeSecret = () => settings.CodeSecret;
+                Sessions.CodeSecret = () => config.CodeSecret;
                 Sessions.CurrentCode = () => Code;
             }
         }
@@ -307,7 +306,7 @@ public sealed class ShareServer
         // use".
         try
         {
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, port);
+            var probe = new TcpListener(IPAddress.Any, port);
             probe.Start();
             probe.Stop();
             return true;
@@ -323,7 +322,7 @@ public sealed class ShareServer
     {
         // Only the first bound address is read, because the loopback listener binds exactly one.
         // Returns null if none can be parsed.
-        var address = (app.Services.GetService(typeof(Microsoft.AspNetCore.Hosting.Server.IServer)) as Microsoft.AspNetCore.Hosting.Server.IServer)?
+        var address = app.Services.GetService<Microsoft.AspNetCore.Hosting.Server.IServer>()?
             .Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()?.Addresses.FirstOrDefault();
         return address is not null && Uri.TryCreate(address, UriKind.Absolute, out var uri) ? uri.Port : null;
     }
@@ -416,22 +415,21 @@ public sealed class ShareServer
             // into the file name. For example, "Den-PC 2" becomes "DenPC2", and the file becomes
             // "DenPC2-" plus up to eight characters of the peer id plus ".log". An id shorter than
             // eight characters is used whole.
-            string label = new(System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Where(session.DisplayName, char.IsLetterOrDigit)));
-            string folder = System.IO.Path.Combine(AppConfig.Dir, "diag");
-            // Folder name and the first few characters of the id: enough to tell apart, short enough to read.
-            string path = System.IO.Path.Combine(folder, (label.Length == 0 ? "peer" : label)
+            string label = new(session.DisplayName.Where(char.IsLetterOrDigit).ToArray());
+            string folder = Path.Combine(AppConfig.Dir, "diag");
+            // The peer's name and the first few characters of the id: enough to tell apart, short enough to read.
+            string path = Path.Combine(folder, (label.Length == 0 ? "peer" : label)
                 + "-" + session.PeerId[..Math.Min(8, session.PeerId.Length)] + ".log");
             // One static gate for all peers, so the size check, rotation and append are never
             // interleaved.
             lock (DiagGate)
             {
-                System.IO.Directory.CreateDirectory(folder);
+                Directory.CreateDirectory(folder);
                 // Beyond 50 MiB (52,428,800 bytes) the log moves to ".old", replacing any earlier
                 // one. That leaves at most two files per peer.
-                if (System.IO.File.Exists(path) && new System.IO.FileInfo(path).Length > 50L * 1024 * 1024)
-                    System.IO.File.Move(path, path + ".old", overwrite: true);
-                System.IO.File.AppendAllLines(path, lines);
+                if (File.Exists(path) && new FileInfo(path).Length > 50L * 1024 * 1024)
+                    File.Move(path, path + ".old", overwrite: true);
+                File.AppendAllLines(path, lines);
             }
             return Results.NoContent();
         }
@@ -441,7 +439,7 @@ public sealed class ShareServer
         }
     });
 
-    private static readonly System.Threading.Lock DiagGate = new();
+    private static readonly Lock DiagGate = new();
 
     /// <summary>The updater's public face: which build is here, and the archive of it. Neither needs a session.</summary>
     private static void MapUpdateEndpoints(WebApplication app, Func<string> releasePath)
@@ -565,10 +563,10 @@ public sealed class ShareServer
             else if (phase == "prepare")
             {
                 // Unparseable numbers are recorded as 0 rather than refused.
-                long.TryParse((string?)context.Request.Query["need"], out long hashBytes);
-                long.TryParse((string?)context.Request.Query["free"], out long hashFree);
+                long.TryParse((string?)context.Request.Query["need"], out long need);
+                long.TryParse((string?)context.Request.Query["free"], out long free);
                 TrafficMonitor.Prepare(session.PeerId, peerLabel, direction,
-                    context.Request.Query["stage"].ToString(), hashBytes, hashFree);
+                    context.Request.Query["stage"].ToString(), need, free);
             }
             else if (phase == "end")
             {
@@ -825,7 +823,7 @@ public sealed class ShareServer
             foreach (var remote in request.Paths)
             {
                 if (!view.TryResolve(remote, out string? full)) return Results.BadRequest();
-                if (System.Text.Encoding.UTF8.GetByteCount(remote) > 8192) return Results.BadRequest();
+                if (Encoding.UTF8.GetByteCount(remote) > 8192) return Results.BadRequest();
                 if (view.Allows(FolderOp.Download, full)) resolved.Add((full, remote));
             }
 

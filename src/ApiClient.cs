@@ -78,26 +78,23 @@ public sealed class ApiClient : IFileSource, IDisposable
 
     /// <summary>Builds the TCP connection to the other PC ourselves so the socket carries
     /// keep-alive probes: a connection that has stopped answering is noticed by the OS
-    /// instead of hanging. Nagle is off. The TCP keep-alive interval and probe count are
-    /// set by their raw Windows option numbers.</summary>
+    /// instead of hanging. Nagle is off.</summary>
     private static async ValueTask<Stream> ConnectWithKeepAliveAsync(SocketsHttpConnectionContext context, CancellationToken ct)
     {
-        var socket = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp) { NoDelay = true };
+        var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
         try
         {
-            socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.KeepAlive, true);
+            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
             // With 15 s idle, 5 s between probes and 4 probes, a silent link is dropped after
             // roughly 15 + 5 × 4 = 35 s.
-            socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Tcp, System.Net.Sockets.SocketOptionName.TcpKeepAliveTime, 15);       // TCP_KEEPIDLE
-            // The OS receives only the numeric value of the enum member, not its name, so swapping
-            // in a member with the "right" name would change the option actually set.
-            socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Tcp, System.Net.Sockets.SocketOptionName.BlockSource, 5);             // TCP_KEEPINTVL
-            socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Tcp, System.Net.Sockets.SocketOptionName.DontRoute, 4);               // TCP_KEEPCNT
+            socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, 15);       // TCP_KEEPIDLE
+            socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 5);    // TCP_KEEPINTVL
+            socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveRetryCount, 4);  // TCP_KEEPCNT
 
             await socket.ConnectAsync(context.DnsEndPoint, ct);
             // The stream owns the socket, so disposing the stream closes it; the catch below
             // disposes the socket only when connect or option setting fails.
-            return new System.Net.Sockets.NetworkStream(socket, ownsSocket: true);
+            return new NetworkStream(socket, ownsSocket: true);
         }
         catch
         {
@@ -179,7 +176,7 @@ public sealed class ApiClient : IFileSource, IDisposable
 
     public async Task<PingResult> PingAsync(CancellationToken ct)
     {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         var url = _base + "/api/ping";
         // The previous round trip, if any, so the host learns how the viewer's link is doing.
         if (_lastRttMs > 0) url += "?rtt=" + _lastRttMs.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
@@ -196,9 +193,9 @@ public sealed class ApiClient : IFileSource, IDisposable
         var machine = doc.RootElement.TryGetProperty("name", out var m) ? m.GetString() : null;
         var os = doc.RootElement.TryGetProperty("device", out var o) && o.ValueKind == JsonValueKind.String ? o.GetString() : null;
         var perms = doc.RootElement.TryGetProperty("access", out var pe) && pe.ValueKind == JsonValueKind.Object
-            ? System.Text.Json.JsonSerializer.Deserialize<Permissions>(pe) : null;
+            ? JsonSerializer.Deserialize<Permissions>(pe) : null;
         var peerId = doc.RootElement.TryGetProperty("peerId", out var pid) && pid.ValueKind == JsonValueKind.String ? pid.GetString() : null;
-        var wants = doc.RootElement.TryGetProperty("shareBack", out var w) && w.ValueKind == JsonValueKind.True;
+        var wantsShareBack = doc.RootElement.TryGetProperty("shareBack", out var w) && w.ValueKind == JsonValueKind.True;
         var wantsSpeed = doc.RootElement.TryGetProperty("speedTest", out var wsp) && wsp.ValueKind == JsonValueKind.True;
         var cancelXfer = doc.RootElement.TryGetProperty("cancel", out var cx) && cx.ValueKind == JsonValueKind.True;
         // Capability tokens compare ordinally and case-sensitively: "Resume" does not satisfy a
@@ -208,7 +205,7 @@ public sealed class ApiClient : IFileSource, IDisposable
             : new HashSet<string>(StringComparer.Ordinal);
         // Every successful ping replaces the set, so capabilities follow the host if it changes.
         HostCaps = caps;
-        return new PingResult(shares, machine, sw.Elapsed.TotalMilliseconds, perms, wants, peerId, caps, wantsSpeed, os, cancelXfer);
+        return new PingResult(shares, machine, sw.Elapsed.TotalMilliseconds, perms, wantsShareBack, peerId, caps, wantsSpeed, os, cancelXfer);
     }
 
     /// <summary>Raises a question about free space on the host and returns its id.
@@ -237,8 +234,8 @@ public sealed class ApiClient : IFileSource, IDisposable
         try
         {
             using var poll = await _http.GetAsync(_base + "/api/resume/answer?id=" + id);
-            using var pd = JsonDocument.Parse(await poll.Content.ReadAsStringAsync());
-            return pd.RootElement.GetProperty("state").GetString() ?? "unknown";
+            using var answer = JsonDocument.Parse(await poll.Content.ReadAsStringAsync());
+            return answer.RootElement.GetProperty("state").GetString() ?? "unknown";
         }
         catch { return "unknown"; }
     }
@@ -261,8 +258,7 @@ public sealed class ApiClient : IFileSource, IDisposable
 
             using var resp = await _http.PostAsync(_base + "/api/resume/ask?what=" + Uri.EscapeDataString(what), null, dead.Token);
             resp.EnsureSuccessStatusCode();
-            var body = await resp.Content.ReadAsStringAsync();
-            using var doc = JsonDocument.Parse(body);
+            using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
             var id = doc.RootElement.GetProperty("id").GetString();
             // Poll, not hold: the host needs the user at its own screen, however long that takes.
             // Two minutes is "they walked away to decide", not "they are still looking at it".
@@ -274,8 +270,8 @@ public sealed class ApiClient : IFileSource, IDisposable
             {
                 await Task.Delay(1000);
                 using var poll = await _http.GetAsync(_base + "/api/resume/answer?id=" + id);
-                using var pd = JsonDocument.Parse(await poll.Content.ReadAsStringAsync());
-                var state = pd.RootElement.GetProperty("state").GetString();
+                using var answer = JsonDocument.Parse(await poll.Content.ReadAsStringAsync());
+                var state = answer.RootElement.GetProperty("state").GetString();
                 if (state == "yes") return ResumeAnswer.Agreed;
                 if (state == "no") return ResumeAnswer.Declined;
                 // "unknown" ends the wait at once rather than polling until the deadline.
@@ -329,7 +325,7 @@ public sealed class ApiClient : IFileSource, IDisposable
             var action = downloading ? "download" : "upload";
             var phase = starting ? "start" : "end";
             var url = $"{_base}/api/activity?action={action}&phase={phase}&bytes={totalBytes}&files={totalFiles}"
-                      + (starting && !string.IsNullOrWhiteSpace(localDrive) ? "&drive=" + Uri.EscapeDataString(localDrive!) : "");
+                      + (starting && !string.IsNullOrWhiteSpace(localDrive) ? "&drive=" + Uri.EscapeDataString(localDrive) : "");
             // result marks why this transfer stopped: absent/"ok" = completed, "cancelled",
             // "failed".
             if (!starting && result != null) url += "&result=" + result;
@@ -430,7 +426,7 @@ public sealed class ApiClient : IFileSource, IDisposable
     {
         using var response = await _http.PostAsJsonAsync(_base + "/api/hash", new HashRequest(paths), ct);
         response.EnsureSuccessStatusCode();
-        using var doc = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
+        using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
         // Paths are matched ignoring case; two paths differing only in case leave a single entry,
         // the later one winning.
         var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -450,7 +446,7 @@ public sealed class ApiClient : IFileSource, IDisposable
     {
         using var response = await _http.PostAsync(_base + "/api/speed/up", content, ct);
         response.EnsureSuccessStatusCode();
-        using var doc = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
+        using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
         return doc.RootElement.GetProperty("bytes").GetInt64();
     }
 
@@ -531,11 +527,11 @@ public sealed class ApiClient : IFileSource, IDisposable
         if (response.StatusCode != System.Net.HttpStatusCode.MultiStatus) return Array.Empty<string>();
         try
         {
-            using var doc = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
+            using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
             // A 207 whose body has no "failures" property returns an empty list, the same answer as
             // full success.
-            return doc.RootElement.TryGetProperty("failures", out var a)
-                ? a.EnumerateArray().Select(e => e.GetString() ?? "").ToList()
+            return doc.RootElement.TryGetProperty("failures", out var failures)
+                ? failures.EnumerateArray().Select(e => e.GetString() ?? "").ToList()
                 : new List<string>();
         }
         catch { return new[] { "Some files could not be saved on the other PC." }; }
@@ -546,7 +542,7 @@ public sealed class ApiClient : IFileSource, IDisposable
     {
         try
         {
-            using var doc = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
+            using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
             return doc.RootElement.TryGetProperty("detail", out var d) ? d.GetString() : null;
         }
         catch { return null; } // a body with no readable detail carries no reason to show
@@ -568,7 +564,7 @@ public sealed class ApiClient : IFileSource, IDisposable
         {
             try
             {
-                using var doc = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
+                using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
                 if (doc.RootElement.TryGetProperty("failures", out var arr))
                 {
                     var all = arr.EnumerateArray().Select(e => e.GetString() ?? "").ToList();

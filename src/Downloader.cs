@@ -39,21 +39,21 @@ public sealed class Downloader
 
     public TransferStats Stats { get; } = new();
 
-    /// <summary>Receive rate right now — feeds the activity log with each file's own speed (P14).</summary>
+    /// <summary>Receive rate right now — feeds the activity log with each file's own speed.</summary>
     public Func<double>? CurrentRate { get; set; }
 
-    /// <summary>Files actually written this run (P4-M6).</summary>
+    /// <summary>Files actually written this run.</summary>
     public IReadOnlyCollection<string> Written => _written;
 
-    /// <summary>Bytes a resumed big file already had (D4-G).</summary>
+    /// <summary>Bytes a resumed big file already had.</summary>
     public long ResumedBytes => Interlocked.Read(ref _resumedBytes);
 
     /// <summary>No bytes for this long and the transfer gives up rather than sitting on
-    /// the peer forever (P8-M4).</summary>
+    /// the peer forever.</summary>
     public TimeSpan StallLimit { get; init; } = Watchdog.DefaultIdle;
 
     /// <summary><paramref name="emptyFolders"/> — folders the plan holds that contain no
-    /// files: they are created too (D5-G).</summary>
+    /// files: they are created too.</summary>
     public async Task RunAsync(IReadOnlyList<PlanItem> items, CancellationToken ct, IReadOnlyCollection<string>? emptyFolders = null)
     {
         Stats.TotalFiles = items.Count;
@@ -68,7 +68,7 @@ public sealed class Downloader
         var large = items.Where(i => i.Size >= ResumeThreshold).ToList();
         var small = items.Where(i => i.Size < ResumeThreshold).ToList();
 
-        // The many small files go across as bundles, several in flight at once (P10-M4).
+        // The many small files go across as bundles, several in flight at once.
         if (small.Count > 0)
             await Parallel.ForEachAsync(Batching.IntoBundles(small, i => i.Size), new ParallelOptions
             {
@@ -77,12 +77,12 @@ public sealed class Downloader
             }, async (group, token) => await DownloadGroupAsync(group, token));
 
         // Mid-size files go parallel too — but never all at once.
-        const long fill = 64L << 20;
+        const long hugeSize = 64L << 20;
         // Files of 64 MB and up are kept out of the parallel pass and fetched one after another
         // below.
-        var huge = large.Where(i => i.Size >= fill).ToList();
+        var huge = large.Where(i => i.Size >= hugeSize).ToList();
 
-        var moderate = large.Where(i => i.Size < fill).ToList();
+        var moderate = large.Where(i => i.Size < hugeSize).ToList();
         if (moderate.Count > 0)
             await Parallel.ForEachAsync(moderate, new ParallelOptions
             {
@@ -99,7 +99,7 @@ public sealed class Downloader
         }
     }
 
-    /// <summary>A bundle member the peer didn't send — say WHY (P3-M6): a fresh
+    /// <summary>A bundle member the peer didn't send — say WHY: a fresh
     /// one-byte probe tells a file changed on the peer apart from a file that can't be
     /// read at all. The probe is capped at 10 s.</summary>
     private async Task<string> WhyMissingAsync(PlanItem item, CancellationToken ct)
@@ -122,12 +122,12 @@ public sealed class Downloader
             // A translated text differs from the raw message, and only a translated one is shown
             // as the reason.
             string text = FailureText.Of(ex);
-            // An untranslated error falls back to the generic reason (P8-M3).
+            // An untranslated error falls back to the generic reason.
             return text == ex.Message ? "Could not be read on the other PC (in use by a program there, moved, or no permission)" : text;
         }
     }
 
-    /// <summary>A failed transfer must stay VISIBLE (D2-G1): throwing it away leaves
+    /// <summary>A failed transfer must stay VISIBLE: throwing it away leaves
     /// TotalFiles unreached, so every summary reads "Done" over missing files.</summary>
     private void FailFile(string what, string reason)
     {
@@ -200,7 +200,7 @@ public sealed class Downloader
                 if (header is null) break;                        // end of bundle
                 var (remote, length, _) = header.Value;
 
-                // Unknown paths are dropped, not copied anywhere (P3-H3).
+                // Unknown paths are dropped, not copied anywhere.
                 if (!remaining.TryGetValue(remote, out var item))
                 {
                     // The payload is still read through so that the next header lines up in the
@@ -229,14 +229,14 @@ public sealed class Downloader
     }
 
     /// <summary>A connection attempt on a watchdog: a slow peer never strands the rest of
-    /// the transfer (P4-M7). StallGuardStream bounds the stream itself afterwards.</summary>
+    /// the transfer. StallGuardStream bounds the stream itself afterwards.</summary>
     private async Task<Stream> OpenWatchedAsync(Func<CancellationToken, Task<Stream>> open, CancellationToken ct)
     {
         using var dog = new Watchdog(ct, StallLimit);
         return await dog.RunAsync(open);
     }
 
-    /// <summary>One big file on an isolated attempt, which either commits whole or rolls back (D2).</summary>
+    /// <summary>One big file on an isolated attempt, which either commits whole or rolls back.</summary>
     private async Task DownloadLargeGuardedAsync(PlanItem item, CancellationToken ct)
     {
         try { await DownloadLargeAsync(item, ct); }
@@ -270,7 +270,7 @@ public sealed class Downloader
         if (resumable > 0)            // credited at start so percent/ETA reflect real remaining work
         {
             Interlocked.Add(ref _resumedBytes, resumable);
-            Stats.ReduceTotalBytes(resumable);      // only THIS run's bytes count, the previous one's are credited (P20-H2)
+            Stats.ReduceTotalBytes(resumable);      // only THIS run's bytes count, the previous one's are credited
             Diagnostics.Log("transfer", $"resuming {Path.GetFileName(item.Local)}: {resumable:N0} of {item.Size:N0} bytes already here");
         }
 
@@ -317,13 +317,13 @@ public sealed class Downloader
         catch
         {
             // A cancel lands here too: it keeps the chunks already in place, as a failure does.
-            foreach (var attempt in attempts) attempt.Rollback();   // no committed state for cancelled, retry or timeout bytes (D4-H2)
+            foreach (var attempt in attempts) attempt.Rollback();   // no committed state for cancelled, retry or timeout bytes
             // A note is kept only when the date is known, because ReadResumable ignores notes
             // without one.
             lock (noteLock)
             {
-                // Keep valid progress for the same file — the next run resumes from it
-                // (P4-H1); otherwise there is nothing to resume, and leftovers go.
+                // Keep valid progress for the same file — the next run resumes from it;
+                // otherwise there is nothing to resume, and leftovers go.
                 if (item.ModifiedUnixMs > 0 && done.Count > 0) WriteNote(notePath, item, done);
                 else { BundleIo.TryDelete(part); BundleIo.TryDelete(notePath); }
             }
@@ -331,11 +331,11 @@ public sealed class Downloader
         }
 
         // The chunks are in place — stamp the part file's date before it takes the
-        // destination's place (P20-H1).
+        // destination's place.
         PartFiles.StampModified(part, item.ModifiedUnixMs);
         try
         {
-            // Replace as ONE step. Deleting the destination first (P4-H3-G) could lose the
+            // Replace as ONE step. Deleting the destination first could lose the
             // last good copy forever if the move then failed; File.Move(overwrite: true)
             // replaces without that gap where the OS supports it.
             File.Move(part, item.Local, true);
@@ -393,7 +393,7 @@ public sealed class Downloader
     private sealed record ResumeNote(
         string Remote, long Size, long ModifiedUnixMs, long ChunkSize, List<int> Done);
 
-    /// <summary>Check before the copy that an existing destination can be replaced (P2-H5):
+    /// <summary>Check before the copy that an existing destination can be replaced:
     /// a read-only or unopenable one fails now rather than discarding a fully-downloaded
     /// part file at the very end. Opening for write is the truest check.</summary>
     private static void EnsureReplaceable(string destination)
@@ -420,7 +420,7 @@ public sealed class Downloader
         // Taken before the buffer is rented and released in the finally block. A cancel while
         // waiting leaves the count untouched.
         await _streamBudget.WaitAsync(ct);
-        var buffer = ArrayPool<byte>.Shared.Rent(1 << 20);   // 1 MB, not 4: fewer frames + bigger disk writes (P10-M3)
+        var buffer = ArrayPool<byte>.Shared.Rent(1 << 20);   // 1 MB, not 4: fewer frames + bigger disk writes
         try
         {
             await using var stream = new StallGuardStream(
@@ -429,7 +429,7 @@ public sealed class Downloader
             long position = chunk.Offset, end = chunk.Offset + chunk.Length;
             while (position < end)
             {
-                // Network wait and disk work timed apart (P22 inv. 6)
+                // Network wait and disk work timed apart
                 int want = (int)Math.Min(buffer.Length, end - position);
                 // Each read asks for at most 1 MB, or whatever the chunk still lacks, so it never
                 // writes past the chunk.

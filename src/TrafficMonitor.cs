@@ -92,9 +92,9 @@ public static class TrafficMonitor
         lock (Gate)
         {
             // Copying and clearing under one lock hands each notice to exactly one caller.
-            var now = NoSpace.ToList();
+            var drained = NoSpace.ToList();
             NoSpace.Clear();
-            return now;
+            return drained;
         }
     }
 
@@ -285,7 +285,7 @@ public static class TrafficMonitor
                     flow.Partial.Remove(path);
                     flow.Files++;
                     // The cap bounds memory on huge transfers. Files keeps counting past it.
-                    if (flow.Names.Count < 100_000)
+                    if (flow.Names.Count < PeerFlow.MaxNames)
                         flow.Names.Add(path);
                     // Logged after the lock is released.
                     donePath = path;

@@ -35,21 +35,21 @@ public sealed class TransferStats
     /// wait (250 ms, then 500 ms, …) passes. A cancel of ct ends it at once; the last failure is
     /// rethrown with its bytes still on the attempt.
     /// </summary>
-    public static async Task WithRetry(Attempt a, Func<Attempt, Task> body, int tries, CancellationToken ct)
+    public static async Task WithRetry(Attempt attempt, Func<Attempt, Task> body, int tries, CancellationToken ct)
     {
-        for (int attempt = 1; ; attempt++)
+        for (int number = 1; ; number++)
         {
             try
             {
-                await body(a);
+                await body(attempt);
                 return;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-            catch (Exception ex) when (attempt < tries)
+            catch (Exception ex) when (number < tries)
             {
-                Diagnostics.Log("transfer", $"retry {attempt}", ex);
-                a.Rollback();
-                await Task.Delay(TimeSpan.FromMilliseconds(250 * attempt), ct);
+                Diagnostics.Log("transfer", $"retry {number}", ex);
+                attempt.Rollback();
+                await Task.Delay(TimeSpan.FromMilliseconds(250 * number), ct);
             }
         }
     }

@@ -90,12 +90,12 @@ public static class TunnelFrames
 
     public static byte[] BuildRequest(string method, string payload)
     {
-        int m = Encoding.ASCII.GetByteCount(method);
-        var frame = new byte[2 + m + Encoding.UTF8.GetByteCount(payload)];
+        int methodLength = Encoding.ASCII.GetByteCount(method);
+        var frame = new byte[2 + methodLength + Encoding.UTF8.GetByteCount(payload)];
         frame[0] = Request;
-        frame[1] = checked((byte)m);
+        frame[1] = checked((byte)methodLength);
         Encoding.ASCII.GetBytes(method, frame.AsSpan(2));
-        Encoding.UTF8.GetBytes(payload, frame.AsSpan(2 + m));
+        Encoding.UTF8.GetBytes(payload, frame.AsSpan(2 + methodLength));
         return frame;
     }
 
@@ -104,9 +104,9 @@ public static class TunnelFrames
     {
         if (frame.Length < 2 || frame[0] != Request || frame.Length < 2 + frame[1])
             throw new InvalidDataException("Not a tunnel request.");
-        int m = frame[1];
-        return (Encoding.ASCII.GetString(frame.Slice(2, m)),
-                new UTF8Encoding(false, true).GetString(frame[(2 + m)..]));
+        int methodLength = frame[1];
+        return (Encoding.ASCII.GetString(frame.Slice(2, methodLength)),
+                new UTF8Encoding(false, true).GetString(frame[(2 + methodLength)..]));
     }
 
     public static byte[] BuildHeader(int status) => BuildHttpHeader(status, null);

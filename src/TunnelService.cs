@@ -76,7 +76,7 @@ public sealed class TunnelService : IAsyncDisposable
                 await socket.ConnectAsync(new Uri($"wss://{host.Host}:{host.Port}/api/tunnel"), ct);
                 Interlocked.Increment(ref _connected);
                 Changed?.Invoke();
-                Diagnostics.Log("tunnel", $"socket up to {host.Host}:{host.Port} ({ConnectedSockets} of {8})");
+                Diagnostics.Log("tunnel", $"socket up to {host.Host}:{host.Port} ({ConnectedSockets} of 8)");
                 try
                 {
                     await ServeAsync(socket, shares, PeerKey, PeerLabel, WriteTarget, ct);
@@ -326,8 +326,8 @@ public sealed class TunnelService : IAsyncDisposable
                 {
                     using var message = await TunnelFrames.ReceiveAsync(socket, ct)
                         ?? throw new IOException("The host's connection dropped mid-upload.");
-                    if (message.Kind == 4) { _ended = true; return; }
-                    if (message.Kind != 3)
+                    if (message.Kind == TunnelFrames.End) { _ended = true; return; }
+                    if (message.Kind != TunnelFrames.Data)
                         throw new InvalidDataException("Unexpected frame in an upload.");
                     await stream.WriteAsync(message.Memory[1..], token);
                 }
@@ -359,7 +359,7 @@ public sealed class TunnelService : IAsyncDisposable
             {
                 using var message = await TunnelFrames.ReceiveAsync(socket, ct)
                     ?? throw new IOException("The host's connection dropped mid-upload.");
-                if (message.Kind == 4) return;
+                if (message.Kind == TunnelFrames.End) return;
             }
         }
     }
@@ -394,7 +394,7 @@ public sealed class TunnelService : IAsyncDisposable
         // Each frame carries its own tag byte, so the body is buffered at an offset and sent
         // whole rather than concatenated after a header written separately.
         var rented = ArrayPool<byte>.Shared.Rent(262145);
-        rented[0] = 3;
+        rented[0] = TunnelFrames.Data;
         try
         {
             long sent = 0;
@@ -463,7 +463,7 @@ public sealed class TunnelService : IAsyncDisposable
         public SocketWriter(WebSocket socket)
         {
             _socket = socket;
-            _buffer[0] = 3;
+            _buffer[0] = TunnelFrames.Data;
         }
 
         public override async ValueTask WriteAsync(ReadOnlyMemory<byte> source, CancellationToken ct = default)

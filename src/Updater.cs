@@ -256,7 +256,7 @@ public static class Updater
         if (File.Exists(Path.Combine(root, MainExe)))
             return root;
         var exe = Directory.EnumerateFiles(root, MainExe, SearchOption.AllDirectories).FirstOrDefault();
-        return exe != null ? Path.GetDirectoryName(exe) : null;
+        return Path.GetDirectoryName(exe);
     }
 
     static void RequireWritable(string directory)

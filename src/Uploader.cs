@@ -34,7 +34,7 @@ public sealed class Uploader
     public Uploader(ApiClient api)
     {
         _api = api;
-        this.Stats = new TransferStats();
+        Stats = new TransferStats();
         StallLimit = Watchdog.DefaultIdle;
     }
 
@@ -86,12 +86,12 @@ public sealed class Uploader
 
         // Large files under 64 MiB go eight at a time; the huge ones go one after another,
         // each spreading its own chunks over the workers.
-        long fill = 64L * 1024 * 1024;
-        List<UploadItem> huge = large.Where(i => i.Size >= fill).ToList();
-        List<UploadItem> small = large.Where(i => i.Size < fill).ToList();
-        if (small.Count > 0)
+        long hugeSize = 64L * 1024 * 1024;
+        List<UploadItem> huge = large.Where(i => i.Size >= hugeSize).ToList();
+        List<UploadItem> moderate = large.Where(i => i.Size < hugeSize).ToList();
+        if (moderate.Count > 0)
         {
-            await Parallel.ForEachAsync(small, new ParallelOptions { MaxDegreeOfParallelism = 8, CancellationToken = ct },
+            await Parallel.ForEachAsync(moderate, new ParallelOptions { MaxDegreeOfParallelism = 8, CancellationToken = ct },
                 async (UploadItem item, CancellationToken token) =>
                     await UploadLargeGuardedAsync(remoteDirectory, item, token));
         }

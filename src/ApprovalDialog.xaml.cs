@@ -31,7 +31,7 @@ public partial class ApprovalDialog
 	/// Asks stillWaiting once a second whether the request still stands. When it doesn't, the
 	/// dialog closes itself with Withdrawn set.
 	/// </summary>
-	readonly System.Windows.Threading.DispatcherTimer _stillWanted;
+	readonly DispatcherTimer _stillWanted;
 
 	/// <summary>Whether somebody has taken this request out of our hands while we were open.</summary>
 	public bool Withdrawn { get; private set; }
@@ -42,7 +42,7 @@ public partial class ApprovalDialog
 	public ApprovalDialog(SessionStore.PendingApproval pending, string? nickname = null, Func<bool>? stillWaiting = null)
 	{
 		InitializeComponent();
-		_stillWanted = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+		_stillWanted = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
 		_stillWanted.Tick += (_, _) =>
 		{
 			// With no stillWaiting callback the request never lapses, so the dialog stays open

@@ -18,17 +18,17 @@ public static class Archives
 	/// <summary>Whether it can unpack one that's already here.</summary>
 	public static bool CanExtract => UnrarPath is not null;
 
-	static String? FindRar() => Find("Rar.exe", "WinRAR.exe");
+	static string? FindRar() => Find("Rar.exe", "WinRAR.exe");
 
-	static String? FindUnrar() => Find("UnRAR.exe", "WinRAR.exe");
+	static string? FindUnrar() => Find("UnRAR.exe", "WinRAR.exe");
 
 	/// <summary>
 	/// Returns the first name found in the first folder that has one, so folder order outranks name
 	/// order. WinRAR.exe in a registry folder wins over Rar.exe under Program Files.
 	/// </summary>
-	static String? Find(params string[] names)
+	static string? Find(params string[] names)
 	{
-		var locations = new List<String>();
+		var locations = new List<string>();
 
 		// WinRAR records where it was installed; that's where UnRAR.exe sits when it came with it.
 		foreach (var root in new[] { @"SOFTWARE\WinRAR", @"SOFTWARE\WOW6432Node\WinRAR" })
@@ -38,8 +38,8 @@ public static class Archives
 				// CurrentUser is read only when the key is missing under LocalMachine.
 				using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(root)
 							 ?? Microsoft.Win32.Registry.CurrentUser.OpenSubKey(root);
-				if (key?.GetValue("exe64") is string a && a.Length > 0) locations.Add(Path.GetDirectoryName(a) ?? "");
-				if (key?.GetValue("exe32") is string b && b.Length > 0) locations.Add(Path.GetDirectoryName(b) ?? "");
+				if (key?.GetValue("exe64") is string exe64 && exe64.Length > 0) locations.Add(Path.GetDirectoryName(exe64) ?? "");
+				if (key?.GetValue("exe32") is string exe32 && exe32.Length > 0) locations.Add(Path.GetDirectoryName(exe32) ?? "");
 			}
 			catch { }
 		}
@@ -48,7 +48,7 @@ public static class Archives
 		locations.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "WinRAR"));
 
 		// An exe value without a directory part adds "" here and is filtered out.
-		foreach (var dir in locations.Where(f => !String.IsNullOrWhiteSpace(f)).Distinct())
+		foreach (var dir in locations.Where(f => !string.IsNullOrWhiteSpace(f)).Distinct())
 			foreach (var name in names)
 			{
 				var full = Path.Combine(dir, name);
@@ -58,7 +58,7 @@ public static class Archives
 		return null;
 	}
 
-	public static Boolean IsArchive(String name) =>
+	public static bool IsArchive(string name) =>
 		Path.GetExtension(name).Equals(".rar", StringComparison.OrdinalIgnoreCase);
 
 	/// <summary>
@@ -128,7 +128,7 @@ public static class Archives
 		return null;
 	}
 
-	static async Task<String?> RunAsync(String exe, IReadOnlyList<String> arguments, String workingDirectory, CancellationToken ct)
+	static async Task<string?> RunAsync(string exe, IReadOnlyList<string> arguments, string workingDirectory, CancellationToken ct)
 	{
 		var psi = new ProcessStartInfo(exe)
 		{
@@ -172,7 +172,7 @@ public static class Archives
 	/// WinRAR's own message where it has one, else its code — which is what a user is told when
 	/// the tool has gone quiet, so they're shown something better than "exit 5".
 	/// </summary>
-	static String? Describe(Int32 code, String stderr)
+	static string? Describe(int code, string stderr)
 	{
 		// Text WinRAR wrote to stderr takes precedence over the exit code. Code 0 never reaches
 		// here.
@@ -196,7 +196,7 @@ public static class Archives
 	/// Searched once, at first use of the class. A WinRAR installed later isn't seen until the app
 	/// restarts.
 	/// </summary>
-	public static String? RarPath { get; } = FindRar();
+	public static string? RarPath { get; } = FindRar();
 
-	public static String? UnrarPath { get; } = FindUnrar();
+	public static string? UnrarPath { get; } = FindUnrar();
 }

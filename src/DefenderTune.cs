@@ -55,17 +55,17 @@ public static class DefenderTune
 
 		// Both sides go through Normalise, so a trailing separator or relative form does not
 		// defeat the match.
-		string folder2 = Normalise(folder);
+		string normalised = Normalise(folder);
 
 		foreach(string raw in excluded)
 		{
 			string excl = Normalise(raw);
 
-			if(folder2.Equals(excl, StringComparison.OrdinalIgnoreCase)) return true;
+			if(normalised.Equals(excl, StringComparison.OrdinalIgnoreCase)) return true;
 
 			// The separator is appended so that an exclusion of C:\Data covers C:\Data\x but not
 			// C:\DataX.
-			if(folder2.StartsWith(excl.EndsWith(Path.DirectorySeparatorChar) ? excl : excl + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+			if(normalised.StartsWith(excl.EndsWith(Path.DirectorySeparatorChar) ? excl : excl + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
 				return true;
 		}
 

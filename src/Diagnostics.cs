@@ -89,8 +89,6 @@ public static class Diagnostics
 		}
 		catch(Exception ex)
 		{
-			Verbose = on;
-
 			Log("debug", "could not attach a console", ex);
 		}
 	}

@@ -5,7 +5,7 @@ using System.Windows.Interop;
 namespace FastShare;
 
 /// <summary>
-/// The drag ghost shown under the cursor (P15-M1): a click-through, non-activating
+/// The drag ghost shown under the cursor: a click-through, non-activating
 /// tool window that shows the item count and where a drop would copy them.
 /// </summary>
 public partial class DragGhost : Window
@@ -40,7 +40,7 @@ public partial class DragGhost : Window
     }
 
     /// <summary>Apply the current prediction — the item count and the target's name;
-    /// a null target asks for a drop on a folder or the desktop (P14).</summary>
+    /// a null target asks for a drop on a folder or the desktop.</summary>
     public void Describe(int itemCount, string? target)
     {
         // Example: 1234 shows as "1,234 items" in an en-US culture.
@@ -61,9 +61,9 @@ public partial class DragGhost : Window
     {
         // Before the window has a presentation source, the identity matrix treats device pixels as
         // DIPs.
-        System.Windows.Media.Matrix device =
+        Matrix device =
             PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice
-            ?? System.Windows.Media.Matrix.Identity;
+            ?? Matrix.Identity;
         // The 18 px are added in device pixels before the conversion, so at 150% scaling the
         // offset comes to 12 DIPs.
         var dip = device.Transform(new Point(screenX + 18, screenY + 18));

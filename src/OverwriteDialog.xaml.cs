@@ -36,7 +36,7 @@ public partial class OverwriteDialog : Window
     private void OnMoreClick(object sender, RoutedEventArgs e)
     {
         NamesList.ItemsSource = _names;                       // all of them
-        NamesScroller.MaxHeight = 200;                        // then it scrolls instead of running off the screen
+        NamesScroller.MaxHeight = Expanded * LineHeight;                     // then it scrolls instead of running off the screen
         NamesScroller.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
         MoreButton.Visibility = Visibility.Collapsed;
     }

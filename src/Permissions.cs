@@ -4,11 +4,11 @@ namespace FastShare;
 /// What a peer may do on this host. Null Shares means every share.
 /// </summary>
 public sealed record Permissions(
-    [property: System.Text.Json.Serialization.JsonPropertyName("d")] bool Download,
-    [property: System.Text.Json.Serialization.JsonPropertyName("s")] bool Send,
-    [property: System.Text.Json.Serialization.JsonPropertyName("x")] bool Delete,
-    [property: System.Text.Json.Serialization.JsonPropertyName("f")] List<string>? Shares = null,
-    [property: System.Text.Json.Serialization.JsonPropertyName("m")] bool Modify = false)
+    [property: JsonPropertyName("d")] bool Download,
+    [property: JsonPropertyName("s")] bool Send,
+    [property: JsonPropertyName("x")] bool Delete,
+    [property: JsonPropertyName("f")] List<string>? Shares = null,
+    [property: JsonPropertyName("m")] bool Modify = false)
 {
     /// <summary>
     /// Download only, across every share, because Shares is null.

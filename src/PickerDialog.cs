@@ -122,7 +122,7 @@ public partial class PickerDialog : Window
         if (sender is Button { Tag: string path }) Navigate(path);
     }
 
-    private void OnItemDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void OnItemDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (Items.SelectedItem is not Row row) return;
         // Double-clicking a folder only opens it. Folders reach the basket only through Add.

@@ -52,11 +52,11 @@ public partial class PromptDialog : Window
 
     private bool IsUsable()
     {
-        var v = Value;
+        var name = Value;
         // Rejects empty text, "." and "..", characters Windows forbids, and path separators.
-        return v.Length > 0 && v != "." && v != ".."
-            && v.IndexOfAny(Path.GetInvalidFileNameChars()) < 0
-            && !v.Contains(Path.DirectorySeparatorChar) && !v.Contains(Path.AltDirectorySeparatorChar);
+        return name.Length > 0 && name != "." && name != ".."
+            && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0
+            && !name.Contains(Path.DirectorySeparatorChar) && !name.Contains(Path.AltDirectorySeparatorChar);
     }
 
     private void OnOkClick(object sender, RoutedEventArgs e)

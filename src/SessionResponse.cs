@@ -5,10 +5,10 @@ namespace FastShare;
 /// is one, the id of the request it answers, and an optional reason.
 /// </summary>
 public sealed record SessionResponse(
-    [property: System.Text.Json.Serialization.JsonPropertyName("s")] string State,
-    [property: System.Text.Json.Serialization.JsonPropertyName("g")] SessionGrant? Grant,
-    [property: System.Text.Json.Serialization.JsonPropertyName("r")] string? RequestId,
-    [property: System.Text.Json.Serialization.JsonPropertyName("d")] string? Reason = null)
+    [property: JsonPropertyName("s")] string State,
+    [property: JsonPropertyName("g")] SessionGrant? Grant,
+    [property: JsonPropertyName("r")] string? RequestId,
+    [property: JsonPropertyName("d")] string? Reason = null)
 {
     /// <summary>The grant of an approved request; null while pending or when denied.</summary>
     public SessionGrant? ToGrant() => State == "approved" ? Grant : null;

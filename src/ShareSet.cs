@@ -95,11 +95,11 @@ public sealed class ShareSet
 	{
 		full = "";
 		if (string.IsNullOrWhiteSpace(path)) return false;
-		var p = path.Replace('\\', '/').Trim('/');
-		if (p.Length == 0) return false;
-		int slash = p.IndexOf('/');
-		string name = slash < 0 ? p : p[..slash];
-		string rest = slash < 0 ? "" : p[(slash + 1)..];
+		var relative = path.Replace('\\', '/').Trim('/');
+		if (relative.Length == 0) return false;
+		int slash = relative.IndexOf('/');
+		string name = slash < 0 ? relative : relative[..slash];
+		string rest = slash < 0 ? "" : relative[(slash + 1)..];
 		if (!_roots.TryGetValue(name, out var root)) return false;
 		if (rest.Length == 0) { full = root; return true; }
 		// Path.Combine drops the root for a rooted second part, so rooted or drive-qualified
@@ -126,8 +126,8 @@ public sealed class ShareSet
 	{
 		if (candidate.Equals(root, StringComparison.OrdinalIgnoreCase)) return true;
 		// The separator stops "C:\Share" from matching "C:\Shared\x".
-		string sep = root.EndsWith(Path.DirectorySeparatorChar) ? root : root + Path.DirectorySeparatorChar;
-		return candidate.StartsWith(sep, StringComparison.OrdinalIgnoreCase);
+		string prefix = root.EndsWith(Path.DirectorySeparatorChar) ? root : root + Path.DirectorySeparatorChar;
+		return candidate.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
 	}
 
 	private static bool CrossesForbidden(string root, string candidate)
@@ -141,8 +141,8 @@ public sealed class ShareSet
 			// access, counts as forbidden.
 			try
 			{
-				var info = File.GetAttributes(cur);
-				if ((info & (FileAttributes.Hidden | FileAttributes.System | FileAttributes.ReparsePoint)) != 0)
+				var attributes = File.GetAttributes(cur);
+				if ((attributes & (FileAttributes.Hidden | FileAttributes.System | FileAttributes.ReparsePoint)) != 0)
 					return true;
 			}
 			catch (FileNotFoundException) { /* parts not created yet, harmless */ }
@@ -170,15 +170,15 @@ public sealed class ShareSet
 	/// </summary>
 	public static bool IsVisible(FileSystemInfo info)
 	{
-		var a = info.Attributes;
-		return (a & FileAttributes.ReparsePoint) == 0
-			&& (a & FileAttributes.System) == 0
-			&& (a & FileAttributes.Hidden) == 0
+		var attributes = info.Attributes;
+		return (attributes & FileAttributes.ReparsePoint) == 0
+			&& (attributes & FileAttributes.System) == 0
+			&& (attributes & FileAttributes.Hidden) == 0
 			&& !IsPartial(info.Name);
 	}
 
 	/// <summary>Resume sidecars never appear as real items.</summary>
 	public static bool IsPartial(string name) =>
-		name.EndsWith(".fspart", StringComparison.OrdinalIgnoreCase) ||
-		name.EndsWith(".fspart.json", StringComparison.OrdinalIgnoreCase);
+		name.EndsWith(PartFiles.Suffix, StringComparison.OrdinalIgnoreCase) ||
+		name.EndsWith(PartFiles.NoteSuffix, StringComparison.OrdinalIgnoreCase);
 }

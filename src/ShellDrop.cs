@@ -29,9 +29,9 @@ namespace FastShare
 
         [StructLayout(LayoutKind.Sequential)] private struct Point { public int X, Y; }
 
-        [DllImport("user32.dll", EntryPoint = "WindowFromPoint")] private static extern IntPtr WindowFromPoint(Point point);
-        [DllImport("user32.dll", EntryPoint = "GetAncestor")]     private static extern IntPtr GetAncestor(IntPtr hwnd, uint flags);
-        [DllImport("user32.dll", EntryPoint = "GetCursorPos")]    private static extern bool GetCursorPos(out Point point);
+        [DllImport("user32.dll")] private static extern IntPtr WindowFromPoint(Point point);
+        [DllImport("user32.dll")] private static extern IntPtr GetAncestor(IntPtr hwnd, uint flags);
+        [DllImport("user32.dll")] private static extern bool GetCursorPos(out Point point);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]      private static extern int GetClassName(IntPtr hwnd, StringBuilder text, int max);
 
         /// <summary>The pointer's screen position, or (0, 0) if it cannot be read.</summary>
@@ -62,13 +62,13 @@ namespace FastShare
                 if (under == IntPtr.Zero) return null;
                 // GA_ROOT lifts a child control, such as the list view inside Explorer, to the
                 // frame window whose handle the Shell window list reports.
-                var owner = GetAncestor(under, GaRoot);
-                if (owner == IntPtr.Zero) owner = under;
+                var topLevel = GetAncestor(under, GaRoot);
+                if (topLevel == IntPtr.Zero) topLevel = under;
                 // This is compared after the lift to the root window, so a child control of this
                 // program's own window is also refused.
-                if (owner == ownWindow) return null;
+                if (topLevel == ownWindow) return null;
 
-                var cls = ClassOf(owner);
+                var cls = ClassOf(topLevel);
                 // Progman and WorkerW are the desktop's window classes.
                 if (cls is "Progman" or "WorkerW")
                 {
@@ -80,7 +80,7 @@ namespace FastShare
                     return Refine(folder, x, y) ?? new Target(folder, "Desktop");
                 }
 
-                var path = FolderOfExplorerWindow(owner);
+                var path = FolderOfExplorerWindow(topLevel);
                 if (path != null && Directory.Exists(path))
                 {
                     return Refine(path, x, y) ?? new Target(path, FriendlyName(path));
@@ -100,7 +100,7 @@ namespace FastShare
             var now = Environment.TickCount64;
             // The cache is keyed on both the time and the point. _lastProbePoint starts at
             // int.MinValue so the first call never matches it.
-            if (now - _lastProbeAt < 80 && pos == _lastProbePoint) {
+            if (now - _lastProbeAt < ProbeIntervalMs && pos == _lastProbePoint) {
                 return _lastProbeName;
             }
             
@@ -175,9 +175,9 @@ namespace FastShare
             dynamic app;
             try
             {
-                var progId = Type.GetTypeFromProgID("Shell.Application");
-                if (progId == null) return null;
-                object instance = Activator.CreateInstance(progId);
+                var shellType = Type.GetTypeFromProgID("Shell.Application");
+                if (shellType == null) return null;
+                object instance = Activator.CreateInstance(shellType);
                 if (instance == null) return null;
                 app = instance;
             }
@@ -194,12 +194,12 @@ namespace FastShare
                 try { window = windows.Item(i); }
                 catch { continue; }
                 if (window == null) continue;
-                long hw;
-                try { hw = (long)window.HWND; }
+                long handle;
+                try { handle = (long)window.HWND; }
                 catch { continue; }
                 // The Shell reports HWND as a number, so it is widened to long before being
                 // compared as a handle.
-                if ((IntPtr)hw != hwnd) continue;
+                if ((IntPtr)handle != hwnd) continue;
                 // Only Explorer's own windows are trusted to show a folder.
                 try { if (!((string)window.FullName).EndsWith("explorer.exe", StringComparison.OrdinalIgnoreCase)) return null; }
                 catch { }

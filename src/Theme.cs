@@ -19,7 +19,7 @@ public static class Theme
         IsDark = dark;
         // This needs Application.Current, so it can run only once the application object exists
         // and only on its thread.
-        var r = Application.Current.Resources;
+        var resources = Application.Current.Resources;
         Set("Chrome", dark ? "#202020" : "#F3F3F3");
         Set("Content", dark ? "#1B1B1B" : "#FFFFFF");
         Set("Line", dark ? "#333333" : "#E0E0E0");
@@ -54,7 +54,7 @@ public static class Theme
             brush.Freeze();
             // Replacing the entry updates views that bind with DynamicResource, while
             // StaticResource lookups keep the brush they already resolved.
-            r[key] = brush;
+            resources[key] = brush;
         }
     }
 }

@@ -10,7 +10,7 @@ public static class WaitTimer
     /// </summary>
     static long _recvNet, _recvDisk, _sendDisk, _sendNet;
 
-    public static long Now => System.Diagnostics.Stopwatch.GetTimestamp();
+    public static long Now => Stopwatch.GetTimestamp();
 
     /// <summary>
     /// since must be a Now value taken just before the wait being timed.
@@ -21,7 +21,7 @@ public static class WaitTimer
     public static void SendNet (long since) => Interlocked.Add(ref _sendNet,  Now - since);
 
     internal static double Seconds(ref long t) =>
-        (double)Interlocked.Exchange(ref t, 0) / System.Diagnostics.Stopwatch.Frequency;
+        (double)Interlocked.Exchange(ref t, 0) / Stopwatch.Frequency;
 
     /// Zeroes as it reads, so a transfer that fails partway out
     /// can still be charged for what it managed, and a retry starts
